@@ -53,7 +53,7 @@ public partial class App : System.Windows.Application
         // Normally the wait is zero, so a second launch fails at once. After an update restart the
         // old process may still hold the mutex, so the wait is up to RestartWait.
         if (!SingleInstanceGuard.TryAcquire(
-                timeout: afterUpdate ? SingleInstanceGuard.RestartWait : TimeSpan.Zero,
+                wait: afterUpdate ? SingleInstanceGuard.RestartWait : TimeSpan.Zero,
                 out _singleInstance))
         {
             if (afterUpdate)
@@ -504,7 +504,7 @@ public partial class App : System.Windows.Application
                 // 이유별 안내 문구만 로그인 창으로 돌아가 보여 줍니다.
                 string notice = reason switch
                 {
-                    SessionEndReason.ForceLogout => "다른 PC 에서 로그인되어 접속이 종료되었습니다.",
+                    SessionEndReason.TakenOver => "다른 PC 에서 로그인되어 접속이 종료되었습니다.",
                     _ => "로그인 세션이 만료되었습니다. 다시 로그인해 주세요.",
                 };
                 _ = ReturnToLoginAsync(mainWindow, notice);

@@ -9,7 +9,6 @@ using BeltaVex.Services.AutoBid;
 using BeltaVex.ViewModels.Base;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 

@@ -152,7 +152,7 @@ public partial class LoginViewModel : ViewModelBase
         {
             try
             {
-                var attempt = await _zentelinApi.LoginAsync(UserId.Trim(), Password, forceTakeover: false);
+                var attempt = await _zentelinApi.LoginAsync(UserId.Trim(), Password, force: false);
 
                 // 다른 PC 에서 이미 접속 중 → 사용자 확인 후 강제 로그인
                 if (attempt.Outcome == LoginOutcome.AlreadyLoggedIn)
@@ -164,7 +164,7 @@ public partial class LoginViewModel : ViewModelBase
                     }
                     // The second attempt uses forceTakeover; its outcome is checked below like a
                     // normal login.
-                    attempt = await _zentelinApi.LoginAsync(UserId.Trim(), Password, forceTakeover: true);
+                    attempt = await _zentelinApi.LoginAsync(UserId.Trim(), Password, force: true);
                 }
 
                 var result = attempt.Result;
@@ -195,7 +195,7 @@ public partial class LoginViewModel : ViewModelBase
                 _logger.LogError(ex, "로그인 처리 중 오류 (API {Api})", AppUrls.ApiBaseUrl);
                 ErrorMessage = $"서버 연결에 실패했습니다. 잠시 후 다시 시도해주세요.\n({AppUrls.ApiHostText})";
             }
-        }, message: "로그인 중...");
+        }, busyMessage: "로그인 중...");
 
         // CanLogin depends on IsBusy, which has no change notification for this command, so
         // re-evaluate it after the busy period ends.

@@ -12,7 +12,7 @@ namespace BeltaVex.Services.NaverApi.Bizmoney;
 public interface IBizmoneyService
 {
     /// <summary>비즈머니 조회 → 정규화 행.</summary>
-    Task<Bizmoney?> GetAsync(CancellationToken ct = default);
+    Task<Models.Bizmoney?> GetAsync(CancellationToken ct = default);
 
     /// <summary>비즈머니 조회 → 본문 원문.</summary>
     Task<string?> GetRawAsync(CancellationToken ct = default);
