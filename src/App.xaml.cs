@@ -17,6 +17,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
+using Velopack;
 
 namespace BeltaVex;
 
@@ -25,6 +26,19 @@ namespace BeltaVex;
 /// </summary>
 public partial class App : System.Windows.Application
 {
+    /// <summary>
+    /// Velopack 은 WPF 가 뜨기 전에 설치·업데이트 훅을 처리해야 하므로 직접 Main 을 둡니다.
+    /// </summary>
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        VelopackApp.Build().Run();
+        var app = new App();
+        app.InitializeComponent();
+        if (UpdateRestartArgs.IsAfterUpdate(args)) UpdateSplash.Show();
+        app.Run();
+    }
+
     private IHost? _host;
 
     /// <summary>로그아웃 진행 중 중복 트리거 방지 (강제 종료·만료가 겹칠 수 있음).</summary>
