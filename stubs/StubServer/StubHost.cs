@@ -2,6 +2,7 @@
 // in memory, loaded from seed.json, and every answer is computed from that state and the requests taken.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using StubServer.Backend;
 
 namespace StubServer;
 
@@ -20,7 +21,10 @@ public static class StubHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!.AsObject();
 
+        builder.Services.AddBackend(seed);
+
         var app = builder.Build();
+        app.MapBackend();
         return app;
     }
 }
