@@ -76,7 +76,8 @@ public sealed class ClientPresenceService : IClientPresenceService
         }
         cts.Dispose();
 
-        await _api.ReportClientPresenceAsync(ClientPresenceReport.Disconnect, _engine.IsRunning, ct).ConfigureAwait(false);
+        // 접속이 끝나면 이 PC에서 입찰 중인 것은 없다
+        await _api.ReportClientPresenceAsync(ClientPresenceReport.Disconnect, false, ct).ConfigureAwait(false);
         _logger.LogInformation("[접속현황] 보고 중지(접속 종료 알림)");
     }
 
