@@ -25,6 +25,7 @@ public static class StubHost
 
         var app = builder.Build();
         app.MapBackend();
+        Search.SearchEndpoints.MapSearch(app, seed);
         return app;
     }
 }
