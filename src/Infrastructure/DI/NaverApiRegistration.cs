@@ -19,7 +19,6 @@ using BeltaVex.Services.Storage;
 using BeltaVex.Services.Session;
 using Serilog;
 using BeltaVex.ViewModels;
-using BeltaVex.Views;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -13,7 +13,7 @@ namespace BeltaVex.Services.NaverApi.Reports;
 /// </remarks>
 public sealed class StatReportService : IStatReportService
 {
-    private const string BaseUrl = "https://api.searchad.naver.com/stat-reports";
+    private const string BaseUrl = "/stat-reports";
 
     // 폴링 간격(보고서 생성 대기).
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);

@@ -10,9 +10,9 @@ namespace BeltaVex.Services.NaverApi.Targets;
 public interface ITargetService
 {
     /// <summary>
-    /// 광고그룹의 요일·시간 설정 조회.
+    /// 광고그룹의 요일·시간 설정 조회. 노출 제한이 없으면 null.
     /// </summary>
-    Task<IReadOnlyDictionary<string, int>> GetWeeklyScheduleAsync(string adgroupId, CancellationToken ct = default);
+    Task<IReadOnlyDictionary<string, int>?> GetWeeklyScheduleAsync(string adgroupId, CancellationToken ct = default);
 
     /// <summary>
     /// 광고그룹의 요일·시간 설정 덮어쓰기.
