@@ -3,6 +3,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using StubServer.Backend;
+using StubServer.NaverApi;
 
 namespace StubServer;
 
@@ -22,9 +23,11 @@ public static class StubHost
         var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!.AsObject();
 
         builder.Services.AddBackend(seed);
+        builder.Services.AddNaverApi(seed);
 
         var app = builder.Build();
         app.MapBackend();
+        app.MapNaverApi();
         return app;
     }
 }
