@@ -4,6 +4,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using StubServer.NaverApi;
 
 namespace StubServer.Search;
 
@@ -22,12 +23,20 @@ public static class SearchEndpoints
             var mobile = where.StartsWith("m_", StringComparison.Ordinal);
             var type = mobile ? where[2..] : where;
 
-            // Highest bid first; on equal bids the ad listed earlier keeps its place.
-            var ads = state.Competitors(type, query)
-                .Concat(OwnAds(app.Services, type, query))
-                .OrderByDescending(a => a.Bid)
-                .Take(state.Slots(mobile))
-                .ToList();
+            var naver = app.Services.GetRequiredService<NaverApiState>();
+            List<SearchState.ListedAd> ads;
+            lock (naver.Sync)
+            {
+                var competitors = type == "ad"
+                    ? PowerLinkCompetitors(naver, query, mobile)
+                    : state.Competitors(type, query);
+                // Highest bid first; on equal bids the competitor, listed first, keeps its place.
+                ads = competitors
+                    .Concat(OwnAds(naver, type, query, mobile))
+                    .OrderByDescending(a => a.Bid)
+                    .Take(state.Slots(mobile))
+                    .ToList();
+            }
             return Results.Content(Page(query, type, ads), "text/html; charset=utf-8");
         });
         return app;
@@ -56,6 +65,64 @@ public static class SearchEndpoints
         return sb.ToString();
     }
 
-    /// <summary>The accounts' own ads that show for a keyword (PENDING: read from the search-ad API stand-in).</summary>
-    private static IEnumerable<SearchState.ListedAd> OwnAds(IServiceProvider services, string type, string keyword) => [];
+    /// <summary>Other advertisers' PowerLink bids for the keyword and device, as the API stand-in holds them.</summary>
+    private static IEnumerable<SearchState.ListedAd> PowerLinkCompetitors(NaverApiState naver, string query, bool mobile)
+    {
+        var q = NaverApiState.Normalize(query);
+        var device = mobile ? "MOBILE" : "PC";
+        return naver.Competitors
+            .Where(c => NaverApiState.Normalize(c.Keyword) == q && string.Equals(c.Device, device, StringComparison.OrdinalIgnoreCase))
+            .Select(c => new SearchState.ListedAd("ext-" + c.Name, c.Bid, c.Name, ""))
+            .ToList();
+    }
+
+    /// <summary>
+    /// The seeded accounts' ads that show for the query: PowerLink keywords with that text, shopping and
+    /// place ads whose product or place names contain it. An ad that is off, or whose group or campaign
+    /// is paused or off, does not show.
+    /// </summary>
+    private static List<SearchState.ListedAd> OwnAds(NaverApiState naver, string type, string query, bool mobile)
+    {
+        var q = NaverApiState.Normalize(query);
+        var campaignTp = type switch { "shopping" => "SHOPPING", "place" => "PLACE", _ => "WEB_SITE" };
+        var groups = naver.Adgroups
+            .Where(g => Running(g.Status, g.UserLock))
+            .Where(g => naver.Campaigns.Any(c => c.NccCampaignId == g.NccCampaignId && c.CampaignTp == campaignTp && Running(c.Status, c.UserLock)))
+            .ToDictionary(g => g.NccAdgroupId);
+        if (type == "ad")
+        {
+            return naver.Keywords
+                .Where(k => groups.ContainsKey(k.NccAdgroupId) && Running(k.Status, k.UserLock) && NaverApiState.Normalize(k.Keyword) == q)
+                .Select(k => new SearchState.ListedAd(
+                    PageId(k.NccKeywordId),
+                    k.UseGroupBidAmt ? groups[k.NccAdgroupId].BidAmt : k.BidAmt,
+                    k.Keyword,
+                    k.Links.GetValueOrDefault(mobile ? "mobile" : "pc") ?? ""))
+                .ToList();
+        }
+        return naver.Ads
+            .Where(a => groups.ContainsKey(a.NccAdgroupId) && !a.UserLock && NaverApiState.Normalize(Names(a)).Contains(q))
+            .Select(a => new SearchState.ListedAd(
+                PageId(a.NccAdId),
+                // Place ads are ordered by their group's bid (the group bid is what is set for them).
+                type == "place" || a.UseGroupBidAmt ? groups[a.NccAdgroupId].BidAmt : a.BidAmt ?? groups[a.NccAdgroupId].BidAmt,
+                (string?)a.Content["productName"] ?? (string?)a.Content["name"] ?? "",
+                ""))
+            .ToList();
+    }
+
+    private static bool Running(string status, bool userLock) => !userLock && string.Equals(status, "ELIGIBLE", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The ad's product or place names and category, joined.</summary>
+    private static string Names(NaverApiState.NccAd ad) => string.Join(' ',
+        ad.Content.Concat(ad.Extra["referenceData"] as JsonObject ?? [])
+            .Where(kv => kv.Key is "productName" or "name" or "productTitle" or "category")
+            .Select(kv => (string?)kv.Value ?? ""));
+
+    /// <summary>Pages show an id without its short type prefix ("nkw-", "nad-").</summary>
+    private static string PageId(string id)
+    {
+        var dash = id.IndexOf('-');
+        return dash > 0 && dash < 5 ? id[(dash + 1)..] : id;
+    }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the search-results pages the rank tracker reads (RankTrackerService in
-// src/Services/Tracking). Not the real search site: competitor ads come from seed.json ("search"),
-// the accounts' own ads from the search-ad API stand-in's state, and the order is computed from bids.
+// src/Services/Tracking). Not the real search site: shopping and place competitors and the request
+// limit come from seed.json ("search"); PowerLink competitors and the accounts' own ads come from the
+// search-ad API stand-in's state (see SearchEndpoints).
 using System.Text.Json.Nodes;
+using StubServer.NaverApi;
 
 namespace StubServer.Search;
 
@@ -26,11 +28,9 @@ public sealed class SearchState
         foreach (var c in seed?["competitors"]?.AsArray() ?? [])
         {
             var ad = new ListedAd((string)c!["id"]!, (long)c["bid"]!, (string?)c["title"] ?? "", (string?)c["url"] ?? "");
-            _competitors.Add(new Competitor(Normalize((string)c["keyword"]!), (string?)c["type"] ?? "ad", ad));
+            _competitors.Add(new Competitor(NaverApiState.Normalize((string)c["keyword"]!), (string)c["type"]!, ad));
         }
     }
-
-    public static string Normalize(string keyword) => keyword.Trim().ToLowerInvariant();
 
     /// <summary>How many ads a page shows on this device; the rest do not show.</summary>
     public int Slots(bool mobile) => _slots[mobile ? "mobile" : "pc"];
@@ -41,7 +41,7 @@ public sealed class SearchState
     /// </summary>
     public bool TryTake(string where, string keyword)
     {
-        var key = where + "|" + Normalize(keyword);
+        var key = where + "|" + NaverApiState.Normalize(keyword);
         var now = DateTime.UtcNow;
         lock (_lock)
         {
@@ -53,10 +53,10 @@ public sealed class SearchState
         }
     }
 
-    /// <summary>Competitor ads held in the seed for a keyword and ad type ("ad", "shopping", "place").</summary>
+    /// <summary>Shopping or place competitor ads held in the seed for a keyword ("shopping", "place").</summary>
     public IEnumerable<ListedAd> Competitors(string type, string keyword)
     {
-        var k = Normalize(keyword);
+        var k = NaverApiState.Normalize(keyword);
         return _competitors.Where(c => c.Type == type && c.Keyword == k).Select(c => c.Ad);
     }
 }
