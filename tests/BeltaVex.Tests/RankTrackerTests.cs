@@ -1,43 +1,31 @@
 using BeltaVex.Services.Tracking;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BeltaVex.Tests;
 
-/// <summary>RankTrackerService against the stand-in's results pages (competitor ads from the seed).</summary>
+/// <summary>RankTrackerService against the stand-in's results pages.</summary>
 public class RankTrackerTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
     /// <summary>The tracker as RegisterAppServices registers it, pointed at the stand-in.</summary>
-    private IRankTrackerService Tracker()
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["RankTracker:BaseUrl"] = server.BaseUrl,
-            ["RankTracker:MaxRetries"] = "1",
-            ["RankTracker:RetryDelayMs"] = "10",
-        }).Build();
-        var services = new ServiceCollection().AddLogging().AddHttpClient();
-        services.Configure<RankTrackerOptions>(config.GetSection("RankTracker"));
-        services.AddSingleton<IRankTrackerService, RankTrackerService>();
-        return services.BuildServiceProvider().GetRequiredService<IRankTrackerService>();
-    }
+    private IRankTrackerService Tracker() =>
+        AutoBidTests.Services(server.BaseUrl).GetRequiredService<IRankTrackerService>();
 
     [Theory]
-    [InlineData("c-hk-02", RankStandard.Pc, 2)]     // 1200, 900, 700 순: 두 번째
-    [InlineData("C-HK-03", RankStandard.Mobile, 3)] // 대소문자 무시
-    [InlineData("a001-01-000000099999", RankStandard.Pc, 0)] // 노출되지 않은 광고
-    public async Task Rank_is_the_position_of_the_matching_ad_or_zero(string keywordId, RankStandard standard, int rank)
+    [InlineData("chair", RankStandard.Pc, 5, 5)]      // PC 경쟁 1500·1200·900·650 다음
+    [InlineData("CHAIR", RankStandard.Mobile, 3, 3)]  // 모바일 경쟁 1800·1100 다음, 대소문자 무시
+    [InlineData("chair9", RankStandard.Pc, 0, 5)]     // 노출되지 않은 광고
+    public async Task Rank_is_the_position_of_the_first_matching_ad_or_zero(string keywordId, RankStandard standard, int rank, int shown)
     {
         var result = await Tracker().CheckAsync(new RankCheckRequest
         {
-            Keyword = "등산화", KeywordId = keywordId, Type = AdRankType.PowerLink, Standard = standard,
+            Keyword = "캠핑의자", KeywordId = keywordId, Type = AdRankType.PowerLink, Standard = standard,
         });
 
         Assert.True(result.IsSuccess, result.Message);
         Assert.Equal(rank, result.Rank);
-        Assert.Equal(["c-hk-01", "c-hk-02", "c-hk-03"], result.Exposed.Select(a => a.Id));
-        Assert.Equal([1, 2, 3], result.Exposed.Select(a => a.Position));
+        Assert.Equal(Enumerable.Range(1, shown), result.Exposed.Select(a => a.Position));
+        Assert.Equal("ext-경쟁사A", result.Exposed[0].Id);
     }
 
     [Fact]
@@ -60,7 +48,7 @@ public class RankTrackerTests(StubServerFixture server) : IClassFixture<StubServ
     {
         using var cts = new CancellationTokenSource();
         cts.Cancel();
-        var result = await Tracker().CheckAsync(new RankCheckRequest { Keyword = "등산화", KeywordId = "c-hk-01" }, cts.Token);
+        var result = await Tracker().CheckAsync(new RankCheckRequest { Keyword = "캠핑의자", KeywordId = "chair" }, cts.Token);
         Assert.Equal(RankCode.ErrCanceled, result.Code);
     }
 
