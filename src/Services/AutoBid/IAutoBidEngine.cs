@@ -14,7 +14,7 @@ public interface IAutoBidEngine
     /// </summary>
     public bool IsRunning { get; }
 
-    public AutoBidCycleInfo CurrentCycle { get; }
+    public AutoBidCycleInfo? CurrentCycle { get; }
 
     public event Action<AutoBidLogEntry>? LogEmitted;
 
