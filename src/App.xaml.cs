@@ -570,6 +570,15 @@ public partial class App : System.Windows.Application
             win.ShowDialog();
         };
 
+        // 성과 차트 → 대상 행의 일자별 성과 차트 창(모달)
+        mainWindow.ViewModel.StatChartRequested += row =>
+        {
+            StatChartWindow win = _host.Services.GetRequiredService<StatChartWindow>();
+            win.Owner = mainWindow;
+            win.ViewModel.Initialize(row);
+            win.ShowDialog();
+        };
+
         // 타겟 설정 → 시간 조절 대상(타겟팅) 창 — 메인에서 고른 광고그룹을 넘기고, 저장은 창 안에서.
         mainWindow.ViewModel.ScheduleTargetRequested += groups =>
         {

@@ -83,6 +83,7 @@ public static class ServiceCollectionExtensions
         services.AddTransient<AutoBidViewModel>();
         services.AddTransient<KeywordReportViewModel>();
         services.AddTransient<ScheduleTargetViewModel>();
+        services.AddTransient<StatChartViewModel>();
 
         // Views
         services.AddTransient<LoginWindow>();
@@ -94,6 +95,7 @@ public static class ServiceCollectionExtensions
         services.AddTransient<AutoBidWindow>();
         services.AddTransient<KeywordReportWindow>();
         services.AddTransient<ScheduleTargetWindow>();
+        services.AddTransient<StatChartWindow>();
 
         return services;
     }
