@@ -1,13 +1,15 @@
 using System.Net;
 using System.Net.Http.Json;
-using BeltaVex.Infrastructure.Storage;
+using BeltaVex.Infrastructure.DI;
 using BeltaVex.Models;
 using BeltaVex.Services;
 using BeltaVex.Services.AutoBid;
 using BeltaVex.Services.ClientPresence;
 using BeltaVex.Services.Session;
 using BeltaVex.Services.Storage;
+using BeltaVex.Services.Tracking;
 using BeltaVex.ViewModels;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
 using StubServer.Backend;
@@ -24,22 +26,30 @@ public sealed class SignInTests(StubServerFixture fx) : IClassFixture<StubServer
 {
     private BackendState Backend => fx.App.Services.GetRequiredService<BackendState>();
 
-    /// <summary>The registrations RegisterAppServices and RegisterNaverApi make for sign-in.</summary>
-    private ServiceProvider Services(TimeProvider? time = null, IAutoBidEngine? engine = null)
+    /// <summary>The registrations RegisterAppServices and RegisterNaverApi make for sign-in, presence and the auto-bidder.</summary>
+    private ServiceProvider Services(TimeProvider? time = null)
     {
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["NaverApi:BaseUrl"] = fx.BaseUrl,
+            ["RankTracker:BaseUrl"] = fx.BaseUrl,
+        }).Build();
         var services = new ServiceCollection();
         services.AddLogging();
+        services.Configure<RankTrackerOptions>(config.GetSection("RankTracker"));
         services.AddHttpClient<IZentelinApiService, ZentelinApiService>(client =>
         {
             client.BaseAddress = new Uri(fx.BaseUrl);
             client.Timeout = TimeSpan.FromSeconds(30);
         });
         services.AddSingleton<AuthTokenStore>();
-        services.AddSingleton<AppDataPaths>();
-        services.AddSingleton<ILoginStore, SqliteLoginStore>();
-        services.AddSingleton(engine ?? new EngineSwitch());
+        services.AddSingleton<IRankTrackerService, RankTrackerService>();
+        services.AddSingleton<AutoBidSettings>();
+        services.AddSingleton<IBidLogFileStore, BidLogFileStore>();
+        services.AddSingleton<IAutoBidEngine, AutoBidEngine>();
         services.AddSingleton<IClientPresenceService, ClientPresenceService>();
         services.AddSingleton<ISessionWatchService, SessionWatchService>();
+        services.RegisterNaverApi(config);
         services.AddTransient<LoginViewModel>();
         if (time is not null) services.AddSingleton(time);
         return services.BuildServiceProvider();
@@ -162,20 +172,24 @@ public sealed class SignInTests(StubServerFixture fx) : IClassFixture<StubServer
     public async Task Job4_Presence_ConnectBidStatusHeartbeatDisconnectReported()
     {
         var time = new FakeTimeProvider();
-        var engine = new EngineSwitch();
-        await using var sp = Services(time, engine);
+        await using var sp = Services(time);
+        var engine = sp.GetRequiredService<IAutoBidEngine>();
+        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        engine.RunningChanged += running => { if (!running) stopped.TrySetResult(); };
         var api = sp.GetRequiredService<IZentelinApiService>();
         Assert.Equal(LoginOutcome.Success, (await api.LoginAsync("presence-user", "presence-pass-5")).Outcome);
         var presence = sp.GetRequiredService<IClientPresenceService>();
 
         await presence.StartAsync(default);
         await ReportedAsync("connect", 1);
-        engine.Start();
+        // No targets and no accounts: the running engine's cycle calls no server and then waits.
+        engine.Start(() => [], () => TimeSpan.FromMinutes(10));
         await ReportedAsync("bid-status", 1);
         time.Advance(ClientPresenceService.HeartbeatInterval);
         await ReportedAsync("heartbeat", 1);
         presence.StopBlocking(TimeSpan.FromSeconds(5));
         engine.Stop();   // after stop the engine's changes are no longer reported
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         var records = Backend.PresenceOf("presence-user");
         Assert.Equal(["connect", "bid-status", "heartbeat", "disconnect"], records.Select(r => r.Kind));
@@ -229,25 +243,5 @@ public sealed class SignInTests(StubServerFixture fx) : IClassFixture<StubServer
         resp.EnsureSuccessStatusCode();
         var body = await resp.Content.ReadFromJsonAsync<Dictionary<string, object>>();
         return (body!["accessToken"].ToString()!, body["refreshToken"].ToString()!);
-    }
-
-    /// <summary>
-    /// The auto-bidder's start/stop switch: AutoBidEngine itself comes with issue 5; presence only
-    /// listens to IAutoBidEngine.RunningChanged.
-    /// </summary>
-    private sealed class EngineSwitch : IAutoBidEngine
-    {
-        public bool IsRunning { get; private set; }
-        public AutoBidCycleInfo CurrentCycle => null!;
-        public event Action<AutoBidLogEntry>? LogEmitted { add { } remove { } }
-        public event Action<bool>? RunningChanged;
-        public event Action<AutoBidCycleInfo>? CycleChanged { add { } remove { } }
-        public event Action<IReadOnlyDictionary<string, long>>? BizmoneyRefreshed { add { } remove { } }
-        public void Start(Func<IReadOnlyList<AutoBidTarget>> snapshotProvider, Func<TimeSpan> waitProvider) => Start();
-        public void Configure(Func<IReadOnlyList<AutoBidTarget>> snapshotProvider, Func<TimeSpan> waitProvider) { }
-        public bool Start() { IsRunning = true; RunningChanged?.Invoke(true); return true; }
-        public void Stop() { IsRunning = false; RunningChanged?.Invoke(false); }
-        public IReadOnlyList<AutoBidLogEntry> GetHistory() => [];
-        public void ClearHistory() { }
     }
 }

@@ -1,5 +1,5 @@
-using BeltaVex.Infrastructure.Storage;
 using BeltaVex.Models;
+using BeltaVex.Services.Accounts;
 using BeltaVex.Services.AutoBid;
 using BeltaVex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,30 +8,23 @@ using Xunit;
 namespace BeltaVex.Tests;
 
 /// <summary>The two view models the Windows issue adds: batch change (job 12) and a row's bid log (job 15).</summary>
-public sealed class WindowViewModelTests
+public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
-    /// <summary>Joined as RegisterAppServices joins them; the engine is the test's own history holder
-    /// because AutoBidEngine itself needs the rank tracker and the Naver API.</summary>
-    private static ServiceProvider Build(IReadOnlyList<AutoBidLogEntry> history) => new ServiceCollection()
-        .AddLogging()
-        .AddSingleton<AppDataPaths>()
-        .AddSingleton<IBidLogFileStore, BidLogFileStore>()
-        .AddSingleton<IAutoBidEngine>(new HistoryEngine(history))
-        .AddTransient<BatchChangeViewModel>()
-        .AddTransient<BidLogViewModel>()
-        .BuildServiceProvider();
+    /// <summary>Joined as RegisterAppServices joins them (the view models are transient there), with the real
+    /// auto-bid engine against the stand-in.</summary>
+    private static T Vm<T>(IServiceProvider sp) => ActivatorUtilities.CreateInstance<T>(sp);
 
     private static BidTargetRow Row(string product, long maxBid = 500, int targetRank = 2) => new()
     {
-        AdProduct = product, TargetId = "t1", TargetName = "꽃배달", MaxBid = maxBid, AddAmount = 20,
+        AdProduct = product, TargetId = "nkw-chair", TargetName = "캠핑의자", MaxBid = maxBid, AddAmount = 20,
         TargetRank = targetRank, BidStandard = BidStandard.Mobile,
     };
 
     [Fact]
     public void BatchChange_Apply_GivesChosenSettings()
     {
-        using var sp = Build([]);
-        var vm = sp.GetRequiredService<BatchChangeViewModel>();
+        using var sp = AutoBidTests.Services(server.BaseUrl);
+        var vm = Vm<BatchChangeViewModel>(sp);
         bool? closed = null;
         vm.CloseRequested += ok => closed = ok;
 
@@ -56,8 +49,8 @@ public sealed class WindowViewModelTests
     [Fact]
     public void BatchChange_CancelAfterEarlierApply_GivesNone()
     {
-        using var sp = Build([]);
-        var vm = sp.GetRequiredService<BatchChangeViewModel>();
+        using var sp = AutoBidTests.Services(server.BaseUrl);
+        var vm = Vm<BatchChangeViewModel>(sp);
         bool? closed = null;
         vm.CloseRequested += ok => closed = ok;
 
@@ -78,48 +71,46 @@ public sealed class WindowViewModelTests
     [Fact]
     public async Task BidLog_ListsOnlyItsRow_NewestFirst_FromFileAndEngine()
     {
-        var today = DateTime.Today;
-        AutoBidLogEntry Entry(string id, DateTime time, int rank, long oldBid, long newBid, string action = "증액", string status = "입찰성공") =>
-            new() { TargetId = id, Time = time, Keyword = "꽃배달", TargetRank = 2, OldBid = oldBid, NewBid = newBid,
+        var now = DateTime.Now;
+        AutoBidLogEntry Entry(string id, DateTime time, int rank, long oldBid, long newBid, string action, string status = "입찰성공") =>
+            new() { TargetId = id, Time = time, Keyword = "캠핑의자", TargetRank = 3, OldBid = oldBid, NewBid = newBid,
                     CurrentRank = rank, Action = action, Status = status };
+        var yesterday = Entry("nkw-chair", DateTime.Today.AddDays(-1).AddHours(10), 6, 600, 600, "스킵", "입찰실패");
+        var todayFiled = Entry("nkw-chair", now.AddSeconds(-2), 4, 600, 600, "유지(최대입찰가)");
+        var other = Entry("nkw-chair2", now.AddSeconds(-1), 1, 400, 350, "감액");
 
-        var yesterday = Entry("t1", today.AddDays(-1).AddHours(10), 5, 300, 310);
-        var todayFiled = Entry("t1", today.AddHours(1), 4, 310, 310, "유지(최대입찰가)");
-        var other = Entry("t2", today.AddHours(2), 1, 100, 90, "감액");
-        var fresh = Entry("t1", today.AddHours(3), 2, 310, 300, "감액", "입찰실패");
+        using var sp = AutoBidTests.Services(server.BaseUrl, "bidlog-" + Guid.NewGuid().ToString("N")[..8]);
+        await sp.GetRequiredService<AccountManager>().ReplaceAccountsAsync(
+            [new NaverAccount { Label = "계정1001", CustomerId = "1001", AccessLicense = "ak-1001", SecretKey = "sk-1001-secret", IsCertified = true }]);
+        await sp.GetRequiredService<IBidLogFileStore>().AppendAsync([yesterday, todayFiled, other]);
 
-        using var sp0 = Build([]);
-        var paths = sp0.GetRequiredService<AppDataPaths>();
-        paths.SetUser("bidlog-" + Guid.NewGuid().ToString("N")[..8]);
-        await sp0.GetRequiredService<IBidLogFileStore>().AppendAsync([yesterday, todayFiled, other]);
+        // The engine restores today's file rows, then one cycle adds (and files) one more: PC 5위, 목표 3위 → 증액 700.
+        var engine = sp.GetRequiredService<IAutoBidEngine>();
+        var waiting = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        engine.CycleChanged += c => { if (c.Phase == "대기 중") waiting.TrySetResult(); };
+        engine.RunningChanged += running => { if (!running) stopped.TrySetResult(); };
+        engine.Start(() => [new AutoBidTarget
+        {
+            TargetId = "nkw-chair", AdGroupId = "grp-pl-chair", AccountId = "1001", Product = AdProductType.PowerLink,
+            AdProduct = AdProductMap.PowerLink, TargetName = "캠핑의자", RankKeyword = "캠핑의자",
+            CurrentBid = 600, TargetRank = 3, AddAmount = 100, MaxBid = 2000, Standard = BidStandard.Pc,
+        }], () => TimeSpan.FromMinutes(10));
+        await waiting.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        engine.Stop();
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var history = engine.GetHistory();
+        Assert.Equal([todayFiled.Time, other.Time], history.Take(2).Select(e => e.Time));
+        var fresh = history[2];
 
-        // The engine holds today's file rows again (as AutoBidEngine restores them) plus one not yet written.
-        using var sp = Build([Entry("t1", todayFiled.Time, 4, 310, 310, "유지(최대입찰가)"), other, fresh]);
-        sp.GetRequiredService<AppDataPaths>().SetUser(paths.UserId);
-        var vm = sp.GetRequiredService<BidLogViewModel>();
+        var vm = Vm<BidLogViewModel>(sp);
         vm.Initialize(Row("파워링크"));
 
         Assert.Equal([fresh.Time, todayFiled.Time, yesterday.Time], vm.Logs.Select(l => l.LoggedAt));
-        Assert.All(vm.Logs, l => Assert.Equal("t1", l.KeywordId));
-        Assert.Equal([BidLogResult.Failed, BidLogResult.MaxBidReached, BidLogResult.Success], vm.Logs.Select(l => l.Result));
+        Assert.All(vm.Logs, l => Assert.Equal("nkw-chair", l.KeywordId));
+        Assert.Equal([BidLogResult.Success, BidLogResult.MaxBidReached, BidLogResult.Failed], vm.Logs.Select(l => l.Result));
         // Each entry's rank after is the rank seen at the row's next check.
-        Assert.Equal(["2위 → -", "4위 → 2위", "5위 → 4위"], vm.Logs.Select(l => l.RankChangeText));
+        Assert.Equal(["5위 → -", "4위 → 5위", "6위 → 4위"], vm.Logs.Select(l => l.RankChangeText));
         Assert.Empty(vm.EmptyMessage);
-    }
-
-    private sealed class HistoryEngine(IReadOnlyList<AutoBidLogEntry> history) : IAutoBidEngine
-    {
-        public bool IsRunning => false;
-        public AutoBidCycleInfo CurrentCycle => null!;
-        public event Action<AutoBidLogEntry>? LogEmitted { add { } remove { } }
-        public event Action<bool>? RunningChanged { add { } remove { } }
-        public event Action<AutoBidCycleInfo>? CycleChanged { add { } remove { } }
-        public event Action<IReadOnlyDictionary<string, long>>? BizmoneyRefreshed { add { } remove { } }
-        public void Start(Func<IReadOnlyList<AutoBidTarget>> snapshotProvider, Func<TimeSpan> waitProvider) { }
-        public void Configure(Func<IReadOnlyList<AutoBidTarget>> snapshotProvider, Func<TimeSpan> waitProvider) { }
-        public bool Start() => false;
-        public void Stop() { }
-        public IReadOnlyList<AutoBidLogEntry> GetHistory() => history;
-        public void ClearHistory() { }
     }
 }
