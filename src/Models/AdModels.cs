@@ -8,6 +8,7 @@ public enum AdProductType
     PowerLink,
     Shopping,
     Place,
+    None,
 }
 
 /// <summary>

@@ -27,4 +27,24 @@ public static class AdProductMap
         // True only for the three known campaign types.
         return product.Length > 0;
     }
+
+    /// <summary>
+    /// campaignTp가 codes(캠페인 유형 코드) 중 하나일 때만 광고구분과 상품유형으로 옮긴다.
+    /// </summary>
+    public static bool TryMap(string campaignTp, string[] codes, out string product, out AdProductType type)
+    {
+        type = AdProductType.None;
+        if (!codes.Contains(campaignTp) || !TryMap(campaignTp, out product)) { product = string.Empty; return false; }
+        type = product switch { Shopping => AdProductType.Shopping, Place => AdProductType.Place, _ => AdProductType.PowerLink };
+        return true;
+    }
+
+    /// <summary>상품유형 → 네이버 캠페인 유형 코드(campaignTp).</summary>
+    public static string ToCode(this AdProductType type) => type switch
+    {
+        AdProductType.PowerLink => "WEB_SITE",
+        AdProductType.Shopping => "SHOPPING",
+        AdProductType.Place => "PLACE",
+        _ => string.Empty,
+    };
 }

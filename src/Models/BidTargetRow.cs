@@ -17,6 +17,8 @@ public partial class BidTargetRow : ObservableObject
 
     /// <summary>AdProductType 매핑용 문자열 (네이버가 내려준 값)</summary>
     public string AdProduct { get; set; } = "파워링크";
+    /// <summary>행을 만든 광고그룹의 캠페인 유형(campaignTp: WEB_SITE, SHOPPING, PLACE)</summary>
+    public string AdCampaignType { get; set; } = string.Empty;
     /// <summary>
     /// Only these two display strings map to other products; any other text, including an empty
     /// string, counts as PowerLink.

@@ -93,7 +93,7 @@ public partial class MainViewModel : ViewModelBase
                         new AveragePositionBidItem { Key = kv.Key, Position = kv.Value }).ToList();
                     // 이 청크에 속하는 모든 행(여러 행이 같은 키워드를 공유할 수 있음).
                     var chunkRows = chunk.SelectMany(kv =>
-                        rowsByKeyword.TryGetValue(kv.Key, out var rr) ? rr : Array.Empty<BidTargetRow>()).ToList();
+                        rowsByKeyword.TryGetValue(kv.Key, out var rr) ? rr.AsEnumerable() : Array.Empty<BidTargetRow>()).ToList();
 
                     try
                     {

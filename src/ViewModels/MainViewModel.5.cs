@@ -267,7 +267,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        await ImportAdGroupsAsync(targets, reset: true);
+        await ImportAdGroupsAsync(targets, preserveUserSettings: true);
         // 다시 불러온 광고 목록을 맨 위에서 보여준다
         ScrollToTopRequested?.Invoke();
     }

@@ -29,22 +29,6 @@ public partial class MainViewModel : ViewModelBase
         nameof(BidTargetRow.ManualKeyword),
     };
 
-    [ObservableProperty] private ObservableCollection<BidTargetRow> _keywords;
-    [ObservableProperty] private bool _isAllSelected;
-    [ObservableProperty] private string _selectedSearchField;
-    [ObservableProperty] private string _searchText;
-    [ObservableProperty] private string _bottomMessage;
-    [ObservableProperty] private string _updateStatus;
-    [ObservableProperty] private bool _isUpdateAvailable;
-    [ObservableProperty] private string _updateReadyMessage;
-    [ObservableProperty] private bool _isBatchUpdating;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BatchUpdateProgressText))]
-    private int _batchUpdateDone;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BatchUpdateProgressText))]
-    private int _batchUpdateTotal;
-
     /// <summary>
     /// Only rows in the current filtered and sorted view are changed, so rows hidden by the search
     /// or tab filter keep their selection when the header checkbox is toggled.

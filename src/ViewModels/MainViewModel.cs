@@ -237,7 +237,7 @@ public partial class MainViewModel : ViewModelBase
     // ---- 계정 / 비즈머니 ---------------------------------------------------
     private readonly Dictionary<string, long> _bizmoneyByAccount = new(StringComparer.Ordinal);
     private const string BizmoneyShortStatus = "비즈머니 부족";
-    private readonly Dictionary<BidTargetRow, (long Bid, long Rank, long Mob, long Pc)> _amountSnap = new();
+    private readonly Dictionary<BidTargetRow, (long MaxBid, long AddAmount, long CurrentBid, long StartBid)> _amountSnap = new();
 
     // ---- 자동입찰 표시 버퍼링(렉 방지) -------------------------------------
     private readonly HashSet<BidTargetRow> _pendingAvgBidRows = new();
