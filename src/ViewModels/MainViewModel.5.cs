@@ -161,6 +161,14 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
+    private void OpenStatChart(BidTargetRow row)
+    {
+        if (row == null) return;
+        _logger.LogInformation("성과 차트 요청: {Target}", row.TargetName);
+        StatChartRequested?.Invoke(row);
+    }
+
+    [RelayCommand]
     private void OpenKeywordReport(BidTargetRow row)
     {
         if (row == null || row.Product == AdProductType.None) return;

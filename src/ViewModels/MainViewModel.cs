@@ -118,6 +118,7 @@ public partial class MainViewModel : ViewModelBase
     public event Action<IReadOnlyList<BidTargetRow>>? BatchChangeRequested;
     public event Action? AdImportRequested;
     public event Action<BidTargetRow>? BidLogRequested;
+    public event Action<BidTargetRow>? StatChartRequested;
     public event Action<BidTargetRow>? KeywordReportRequested;
     public event Action<IReadOnlyList<ScheduleGroupOption>>? ScheduleTargetRequested;
     public event Action? SortCleared;
