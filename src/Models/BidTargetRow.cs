@@ -17,8 +17,9 @@ public partial class BidTargetRow : ObservableObject
 
     /// <summary>AdProductType 매핑용 문자열 (네이버가 내려준 값)</summary>
     public string AdProduct { get; set; } = "파워링크";
-    /// <summary>행을 만든 광고그룹의 캠페인 유형(campaignTp: WEB_SITE, SHOPPING, PLACE)</summary>
-    public string AdCampaignType { get; set; } = string.Empty;
+    /// <summary>행을 만든 광고그룹의 캠페인 유형(campaignTp: WEB_SITE, SHOPPING, PLACE) — 저장분에서 불러온 행은 광고구분에서 얻는다</summary>
+    public string AdCampaignType { get => _adCampaignType ?? Product.ToCode(); set => _adCampaignType = value; }
+    private string? _adCampaignType;
     /// <summary>
     /// Only these two display strings map to other products; any other text, including an empty
     /// string, counts as PowerLink.

@@ -224,6 +224,8 @@ public sealed class MainListTests(StubServerFixture fx) : IClassFixture<StubServ
         ad.MaxBid = 880;
         ad.ManualKeyword = "캠핑의자";
         await vm.FlushPendingPersistAsync();
+        vm = await ListAsync(sp); // 다시 시작해 저장분을 불러온 목록에서
+        await vm.LoadCommand.ExecuteAsync(null);
 
         // 쇼핑검색 탭의 가져오기 창에서 아무 그룹도 고르지 않았다
         await ImportAsync(sp, vm, AdProductType.Shopping, choose: false);
