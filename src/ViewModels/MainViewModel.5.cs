@@ -161,6 +161,14 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
+    private void OpenStatChart(BidTargetRow row)
+    {
+        if (row == null) return;
+        _logger.LogInformation("성과 차트 요청: {Target}", row.TargetName);
+        StatChartRequested?.Invoke(row);
+    }
+
+    [RelayCommand]
     private void OpenKeywordReport(BidTargetRow row)
     {
         if (row == null || row.Product == AdProductType.None) return;
@@ -267,7 +275,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        await ImportAdGroupsAsync(targets, reset: true);
+        await ImportAdGroupsAsync(targets, preserveUserSettings: true);
         // 다시 불러온 광고 목록을 맨 위에서 보여준다
         ScrollToTopRequested?.Invoke();
     }

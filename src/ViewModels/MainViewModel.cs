@@ -118,6 +118,7 @@ public partial class MainViewModel : ViewModelBase
     public event Action<IReadOnlyList<BidTargetRow>>? BatchChangeRequested;
     public event Action? AdImportRequested;
     public event Action<BidTargetRow>? BidLogRequested;
+    public event Action<BidTargetRow>? StatChartRequested;
     public event Action<BidTargetRow>? KeywordReportRequested;
     public event Action<IReadOnlyList<ScheduleGroupOption>>? ScheduleTargetRequested;
     public event Action? SortCleared;
@@ -237,7 +238,7 @@ public partial class MainViewModel : ViewModelBase
     // ---- 계정 / 비즈머니 ---------------------------------------------------
     private readonly Dictionary<string, long> _bizmoneyByAccount = new(StringComparer.Ordinal);
     private const string BizmoneyShortStatus = "비즈머니 부족";
-    private readonly Dictionary<BidTargetRow, (long Bid, long Rank, long Mob, long Pc)> _amountSnap = new();
+    private readonly Dictionary<BidTargetRow, (long MaxBid, long AddAmount, long CurrentBid, long StartBid)> _amountSnap = new();
 
     // ---- 자동입찰 표시 버퍼링(렉 방지) -------------------------------------
     private readonly HashSet<BidTargetRow> _pendingAvgBidRows = new();
