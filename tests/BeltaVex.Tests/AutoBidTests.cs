@@ -1,10 +1,7 @@
-using BeltaVex.Infrastructure.DI;
-using BeltaVex.Infrastructure.Storage;
 using BeltaVex.Models;
 using BeltaVex.Services.Accounts;
 using BeltaVex.Services.AutoBid;
 using BeltaVex.Services.Tracking;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using StubServer.NaverApi;
 using Xunit;
@@ -17,32 +14,10 @@ namespace BeltaVex.Tests;
 /// </summary>
 public class AutoBidTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
-    /// <summary>RegisterNaverApi plus the auto-bid and rank-tracker registrations of RegisterAppServices.</summary>
-    internal static ServiceProvider Services(string baseUrl, string? user = null)
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["NaverApi:BaseUrl"] = baseUrl,
-            ["RankTracker:BaseUrl"] = baseUrl,
-            ["RankTracker:MaxRetries"] = "1",
-            ["RankTracker:RetryDelayMs"] = "10",
-        }).Build();
-        var services = new ServiceCollection().AddLogging();
-        services.Configure<RankTrackerOptions>(config.GetSection("RankTracker"));
-        services.AddSingleton<IRankTrackerService, RankTrackerService>();
-        services.AddSingleton<AutoBidSettings>();
-        services.AddSingleton<IBidLogFileStore, BidLogFileStore>();
-        services.AddSingleton<IAutoBidEngine, AutoBidEngine>();
-        services.RegisterNaverApi(config);
-        var sp = services.BuildServiceProvider();
-        if (user != null) sp.GetRequiredService<AppDataPaths>().SetUser(user);
-        return sp;
-    }
-
     /// <summary>A signed-in user with the stand-in's accounts registered and certified.</summary>
     private async Task<ServiceProvider> SignedIn(params string[] customerIds)
     {
-        var sp = Services(server.BaseUrl, "autobid-" + Guid.NewGuid().ToString("N")[..8]);
+        var sp = AppServices.Build(server.BaseUrl, "autobid-" + Guid.NewGuid().ToString("N")[..8], AppServices.QuickRankRetries);
         await sp.GetRequiredService<AccountManager>().ReplaceAccountsAsync(customerIds.Select(id =>
             new NaverAccount { Label = "계정" + id, CustomerId = id, AccessLicense = "ak-" + id, SecretKey = $"sk-{id}-secret", IsCertified = true }));
         return sp;

@@ -1,14 +1,8 @@
-using BeltaVex.Infrastructure.DI;
-using BeltaVex.Infrastructure.Storage;
 using BeltaVex.Models;
-using BeltaVex.Services;
 using BeltaVex.Services.Accounts;
 using BeltaVex.Services.AutoBid;
 using BeltaVex.Services.Storage;
-using BeltaVex.Services.Tracking;
-using BeltaVex.Services.Update;
 using BeltaVex.ViewModels;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using StubServer.NaverApi;
 using Xunit;
@@ -28,27 +22,7 @@ public sealed class MainListTests(StubServerFixture fx) : IClassFixture<StubServ
 
     private async Task<ServiceProvider> SignedInAsync()
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["NaverApi:BaseUrl"] = fx.BaseUrl,
-            ["RankTracker:BaseUrl"] = fx.BaseUrl,
-        }).Build();
-        var services = new ServiceCollection().AddLogging();
-        services.AddSingleton<IConfiguration>(config);
-        services.Configure<RankTrackerOptions>(config.GetSection("RankTracker"));
-        services.AddHttpClient<IZentelinApiService, ZentelinApiService>(c => c.BaseAddress = new Uri(fx.BaseUrl));
-        services.AddSingleton<AuthTokenStore>();
-        services.AddSingleton<IUpdateService, UpdateService>();
-        services.AddSingleton<INaverAdApiService, NaverAdApiService>();
-        services.AddSingleton<IRankTrackerService, RankTrackerService>();
-        services.AddSingleton<AutoBidSettings>();
-        services.AddSingleton<IBidLogFileStore, BidLogFileStore>();
-        services.AddSingleton<IAutoBidEngine, AutoBidEngine>();
-        services.RegisterNaverApi(config);
-        services.AddTransient<MainViewModel>();
-        services.AddTransient<AdImportViewModel>();
-        var sp = services.BuildServiceProvider();
-        sp.GetRequiredService<AppDataPaths>().SetUser("main-" + Guid.NewGuid().ToString("N")[..8]);
+        var sp = AppServices.Build(fx.BaseUrl, "main-" + Guid.NewGuid().ToString("N")[..8]);
 
         var accounts = new[] { "1001", "1002", "1003" }.Select(id => new NaverAccount
         {

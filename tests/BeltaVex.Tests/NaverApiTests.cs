@@ -1,8 +1,6 @@
 using System.Net;
-using BeltaVex.Infrastructure.DI;
 using BeltaVex.Infrastructure.Storage;
 using BeltaVex.Models;
-using BeltaVex.Services.AutoBid;
 using BeltaVex.Services.NaverApi;
 using BeltaVex.Services.NaverApi.Adgroups;
 using BeltaVex.Services.NaverApi.Auth;
@@ -11,7 +9,6 @@ using BeltaVex.Services.NaverApi.Keywords;
 using BeltaVex.Services.NaverApi.Models;
 using BeltaVex.Services.NaverApi.Reports;
 using BeltaVex.ViewModels;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using StubServer.NaverApi;
 using Xunit;
@@ -31,24 +28,10 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
 
     private NaverApiState Stub => fx.App.Services.GetRequiredService<NaverApiState>();
 
-    /// <summary>RegisterNaverApi with NaverApi:BaseUrl at the stand-in, plus what RegisterAppServices adds for these view models.</summary>
+    /// <summary>The program's services at the stand-in, each product signed with its own account's key.</summary>
     private ServiceProvider Services()
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["NaverApi:BaseUrl"] = fx.BaseUrl,
-            ["NaverApi:RequestTimeoutSec"] = "30",
-        }).Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.RegisterNaverApi(config);
-        services.AddSingleton<AutoBidSettings>();
-        services.AddTransient<SettingsViewModel>();
-        services.AddTransient<AdImportViewModel>();
-        services.AddTransient<KeywordReportViewModel>();
-        services.AddTransient<ScheduleTargetViewModel>();
-        var sp = services.BuildServiceProvider();
-        sp.GetRequiredService<AppDataPaths>().SetUser("naverapi-tests");
+        var sp = AppServices.Build(fx.BaseUrl, "naverapi-tests");
         var creds = sp.GetRequiredService<MutableCredentialProvider>();
         creds.SetProductCredential(AdProductType.PowerLink, PowerLink);
         creds.SetProductCredential(AdProductType.Shopping, Shopping);
@@ -216,7 +199,7 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
     public async Task Job18_StatChart_TotalsARangeDayByDay()
     {
         await using var sp = Services();
-        var vm = ActivatorUtilities.CreateInstance<StatChartViewModel>(sp);
+        var vm = sp.GetRequiredService<StatChartViewModel>();
         vm.Initialize(new BidTargetRow { TargetId = "nkw-chair", AccountId = "1001", AdProduct = AdProductMap.PowerLink, TargetName = "캠핑의자" });
 
         await vm.LoadCommand.ExecuteAsync(null);

@@ -9,7 +9,7 @@ public class RankTrackerTests(StubServerFixture server) : IClassFixture<StubServ
 {
     /// <summary>The tracker as RegisterAppServices registers it, pointed at the stand-in.</summary>
     private IRankTrackerService Tracker() =>
-        AutoBidTests.Services(server.BaseUrl).GetRequiredService<IRankTrackerService>();
+        AppServices.Build(server.BaseUrl, settings: AppServices.QuickRankRetries).GetRequiredService<IRankTrackerService>();
 
     [Theory]
     [InlineData("chair", RankStandard.Pc, 5, 5)]      // PC 경쟁 1500·1200·900·650 다음

@@ -1,15 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
-using BeltaVex.Infrastructure.DI;
 using BeltaVex.Models;
 using BeltaVex.Services;
 using BeltaVex.Services.AutoBid;
 using BeltaVex.Services.ClientPresence;
 using BeltaVex.Services.Session;
 using BeltaVex.Services.Storage;
-using BeltaVex.Services.Tracking;
 using BeltaVex.ViewModels;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
 using StubServer.Backend;
@@ -26,34 +23,9 @@ public sealed class SignInTests(StubServerFixture fx) : IClassFixture<StubServer
 {
     private BackendState Backend => fx.App.Services.GetRequiredService<BackendState>();
 
-    /// <summary>The registrations RegisterAppServices and RegisterNaverApi make for sign-in, presence and the auto-bidder.</summary>
-    private ServiceProvider Services(TimeProvider? time = null)
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["NaverApi:BaseUrl"] = fx.BaseUrl,
-            ["RankTracker:BaseUrl"] = fx.BaseUrl,
-        }).Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.Configure<RankTrackerOptions>(config.GetSection("RankTracker"));
-        services.AddHttpClient<IZentelinApiService, ZentelinApiService>(client =>
-        {
-            client.BaseAddress = new Uri(fx.BaseUrl);
-            client.Timeout = TimeSpan.FromSeconds(30);
-        });
-        services.AddSingleton<AuthTokenStore>();
-        services.AddSingleton<IRankTrackerService, RankTrackerService>();
-        services.AddSingleton<AutoBidSettings>();
-        services.AddSingleton<IBidLogFileStore, BidLogFileStore>();
-        services.AddSingleton<IAutoBidEngine, AutoBidEngine>();
-        services.AddSingleton<IClientPresenceService, ClientPresenceService>();
-        services.AddSingleton<ISessionWatchService, SessionWatchService>();
-        services.RegisterNaverApi(config);
-        services.AddTransient<LoginViewModel>();
-        if (time is not null) services.AddSingleton(time);
-        return services.BuildServiceProvider();
-    }
+    /// <summary>The program's services at the stand-in; the session watcher and presence run on the given clock.</summary>
+    private ServiceProvider Services(TimeProvider? time = null) =>
+        AppServices.Build(fx.BaseUrl, overrides: s => { if (time is not null) s.AddSingleton(time); });
 
     [Fact]
     public async Task Job2_LoginCommand_RightPasswordSignsInAndKeepsId_WrongOneSaysSo()

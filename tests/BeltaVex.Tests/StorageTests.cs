@@ -12,22 +12,8 @@ namespace BeltaVex.Tests;
 /// <summary>Accounts, rows and the auto-bid log as the program stores them for a signed-in user.</summary>
 public class StorageTests
 {
-    /// <summary>The storage registrations of RegisterNaverApi, for one signed-in user.</summary>
-    private static ServiceProvider Services(string userId)
-    {
-        var services = new ServiceCollection().AddLogging();
-        services.AddSingleton<MutableCredentialProvider>();
-        services.AddSingleton<AppDataPaths>();
-        services.AddSingleton<AccountVault>();
-        services.AddSingleton<AccountFolderStore>();
-        services.AddSingleton<IKeywordDataStore, SqliteKeywordStore>();
-        services.AddSingleton<ISettingsStore, SqliteSettingsStore>();
-        services.AddSingleton<IBidLogFileStore, BidLogFileStore>();
-        services.AddSingleton<AccountManager>();
-        var sp = services.BuildServiceProvider();
-        sp.GetRequiredService<AppDataPaths>().SetUser(userId);
-        return sp;
-    }
+    /// <summary>The program's services for one signed-in user; no server is called (the address is the discard port).</summary>
+    private static ServiceProvider Services(string userId) => AppServices.Build("http://127.0.0.1:9/", userId);
 
     private static string NewUser() => "user-" + Guid.NewGuid().ToString("N")[..8];
 

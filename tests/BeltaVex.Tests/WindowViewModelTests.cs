@@ -10,10 +10,6 @@ namespace BeltaVex.Tests;
 /// <summary>The two view models the Windows issue adds: batch change (job 12) and a row's bid log (job 15).</summary>
 public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
-    /// <summary>Joined as RegisterAppServices joins them (the view models are transient there), with the real
-    /// auto-bid engine against the stand-in.</summary>
-    private static T Vm<T>(IServiceProvider sp) => ActivatorUtilities.CreateInstance<T>(sp);
-
     private static BidTargetRow Row(string product, long maxBid = 500, int targetRank = 2) => new()
     {
         AdProduct = product, TargetId = "nkw-chair", TargetName = "캠핑의자", MaxBid = maxBid, AddAmount = 20,
@@ -23,8 +19,8 @@ public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixtu
     [Fact]
     public void BatchChange_Apply_GivesChosenSettings()
     {
-        using var sp = AutoBidTests.Services(server.BaseUrl);
-        var vm = Vm<BatchChangeViewModel>(sp);
+        using var sp = AppServices.Build(server.BaseUrl);
+        var vm = sp.GetRequiredService<BatchChangeViewModel>();
         bool? closed = null;
         vm.CloseRequested += ok => closed = ok;
 
@@ -49,8 +45,8 @@ public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixtu
     [Fact]
     public void BatchChange_CancelAfterEarlierApply_GivesNone()
     {
-        using var sp = AutoBidTests.Services(server.BaseUrl);
-        var vm = Vm<BatchChangeViewModel>(sp);
+        using var sp = AppServices.Build(server.BaseUrl);
+        var vm = sp.GetRequiredService<BatchChangeViewModel>();
         bool? closed = null;
         vm.CloseRequested += ok => closed = ok;
 
@@ -79,7 +75,7 @@ public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixtu
         var todayFiled = Entry("nkw-chair", now.AddSeconds(-2), 4, 600, 600, "유지(최대입찰가)");
         var other = Entry("nkw-chair2", now.AddSeconds(-1), 1, 400, 350, "감액");
 
-        using var sp = AutoBidTests.Services(server.BaseUrl, "bidlog-" + Guid.NewGuid().ToString("N")[..8]);
+        using var sp = AppServices.Build(server.BaseUrl, "bidlog-" + Guid.NewGuid().ToString("N")[..8], AppServices.QuickRankRetries);
         await sp.GetRequiredService<AccountManager>().ReplaceAccountsAsync(
             [new NaverAccount { Label = "계정1001", CustomerId = "1001", AccessLicense = "ak-1001", SecretKey = "sk-1001-secret", IsCertified = true }]);
         await sp.GetRequiredService<IBidLogFileStore>().AppendAsync([yesterday, todayFiled, other]);
@@ -103,7 +99,7 @@ public sealed class WindowViewModelTests(StubServerFixture server) : IClassFixtu
         Assert.Equal([todayFiled.Time, other.Time], history.Take(2).Select(e => e.Time));
         var fresh = history[2];
 
-        var vm = Vm<BidLogViewModel>(sp);
+        var vm = sp.GetRequiredService<BidLogViewModel>();
         vm.Initialize(Row("파워링크"));
 
         Assert.Equal([fresh.Time, todayFiled.Time, yesterday.Time], vm.Logs.Select(l => l.LoggedAt));
