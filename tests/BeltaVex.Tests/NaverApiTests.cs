@@ -213,11 +213,23 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
     }
 
     [Fact]
-    public async Task Job19_Prewarm_BuildsDownloadsAndCachesYesterdaysReportOnce()
+    public async Task Job19_Prewarm_BuildsDownloadsAndCachesYesterdaysReportOnce_AndDeletesOldOwnJobs()
     {
         await using var sp = Services();
         var reports = sp.GetRequiredService<IKeywordReportService>();
         var creds = sp.GetRequiredService<MutableCredentialProvider>();
+        var yesterday = NaverApiState.KstToday.AddDays(-1);
+        var reportDir = sp.GetRequiredService<AppDataPaths>().ReportDir;
+
+        // 지난번에 우리가 만든 잡(기록에 있음)과 남이 만든 잡이 서버에 남아 있다
+        NaverApiState.ReportJob theirs, ours;
+        lock (Stub.Sync)
+        {
+            theirs = Stub.CreateReportJob("1002", "SHOPPINGKEYWORD_DETAIL", yesterday.AddDays(-3));
+            ours = new() { ReportJobId = theirs.ReportJobId + 1000, CustomerId = "1002", ReportTp = "SHOPPINGKEYWORD_DETAIL", StatDt = yesterday.AddDays(-3), RegTm = DateTimeOffset.UtcNow.AddDays(-3) };
+            Stub.ReportJobs.Add(ours);
+        }
+        File.WriteAllText(Path.Combine(reportDir, "1002_SHOPPINGKEYWORD_DETAIL_created-jobs.txt"), $"{ours.ReportJobId}\n");
 
         using (creds.UseCredential(Shopping))
         {
@@ -225,11 +237,13 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
             await reports.PrewarmAsync();
         }
 
-        var yesterday = NaverApiState.KstToday.AddDays(-1);
-        var job = Assert.Single(Stub.ReportJobs, j => j.CustomerId == "1002");
-        Assert.Equal((yesterday, "BUILT", 1), (job.StatDt, job.Status, job.Downloads));
-        var cache = Path.Combine(sp.GetRequiredService<AppDataPaths>().ReportDir, $"1002_SHOPPINGKEYWORD_DETAIL_{yesterday:yyyyMMdd}.tsv");
-        var rows = File.ReadAllLines(cache);
+        // 보고서는 한 번만 만들어 받았고, 기록된 우리 잡만 지웠다
+        lock (Stub.Sync)
+        {
+            Assert.Equal(theirs.ReportJobId + 2, Stub.CreateReportJob("9999", "X", yesterday).ReportJobId);
+            Assert.Equal([theirs.ReportJobId], Stub.ReportJobs.Where(j => j.CustomerId == "1002").Select(j => j.ReportJobId));
+        }
+        var rows = File.ReadAllLines(Path.Combine(reportDir, $"1002_SHOPPINGKEYWORD_DETAIL_{yesterday:yyyyMMdd}.tsv"));
         Assert.Equal(3, rows.Length);
         Assert.Contains(rows, r => r.Split('\t') is [_, "1002", _, "grp-sh-chair", "경량 캠핑의자", "nad-sh-chair1", .., "300", "9", _]);
     }

@@ -110,8 +110,8 @@ public sealed class KeywordReportService : IKeywordReportService
     }
 
     // 앱 기동 프리페치: 전일자(어제·KST) TSV 를 미리 확보합니다 — 캐시가 있으면 네트워크 없이 끝나고,
-    // 없으면 GetTopExposedKeywordsAsync 와 같은 경로(EnsureTsvAsync)로 보고서를 생성·다운로드해 캐시에 남깁니다.
-    // 파싱은 하지 않습니다.
+    // 없으면 GetTopExposedKeywordsAsync 와 같은 경로(EnsureTsvAsync)로 보고서를 생성·다운로드해 캐시에 남기고
+    // 생성 잡을 정리합니다. 파싱은 하지 않습니다.
     public async Task PrewarmAsync(CancellationToken ct = default)
     {
         var kstToday = DateTime.UtcNow.AddHours(9);
@@ -124,6 +124,8 @@ public sealed class KeywordReportService : IKeywordReportService
         }
         _logger.LogInformation("[KeywordReport] 보고서 예열 시작: {StatDt}", statDt);
         await EnsureTsvAsync(statDt, ct).ConfigureAwait(false);
+        // 조회 경로와 같이, 예열로 보고서를 받은 뒤 우리가 만든 지난 생성 잡을 정리합니다.
+        await CleanupOwnJobsAsync(statDt, ct).ConfigureAwait(false);
     }
 
     // 로컬 캐시 → (미스 시) 보고서 생성·다운로드 → 캐시 저장 순으로 TSV 본문을 확보합니다.
