@@ -357,10 +357,10 @@ public partial class App : System.Windows.Application
                 _host.Services.GetRequiredService<ISessionWatchService>().Start();
 
                 // The main window is shown before the login window closes, so the window count
-                // never drops to zero.
+                // never drops to zero. The login window is closed even when auto-login never
+                // showed it, since WPF counts it as open either way.
                 ShowMainWindow(user);
-                if (loginWindow.IsVisible)
-                    loginWindow.Close();
+                loginWindow.Close();
             }
             catch (Exception ex)
             {
@@ -437,6 +437,7 @@ public partial class App : System.Windows.Application
         // 세션·폴링 정지는 저장·창을 건드리기 전에 멈춥니다.
         DetachSessionWatch();
         mainWindow.ViewModel.StopServicePeriodPolling();
+        _host!.Services.GetRequiredService<IAutoBidEngine>().Stop();
 
         await LogoutCleanupAsync().ConfigureAwait(true);   // presence 지우기·토큰 폐기
 
