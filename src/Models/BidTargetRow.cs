@@ -177,7 +177,7 @@ public partial class BidTargetRow : ObservableObject
     }
 
     /// <summary>목표 순위 선택지 — 파워링크는 1~15위, 그 외는 1~3위</summary>
-    private static readonly int[] PowerLinkTargetRanks = Enumerable.Range(1, 15).ToArray();
+    internal static readonly int[] PowerLinkTargetRanks = Enumerable.Range(1, 15).ToArray();
     private static readonly int[] ShortTargetRanks = Enumerable.Range(1, 3).ToArray();
     /// <summary>
     /// This compares the raw AdProduct string, not Product, so an unknown product string falls back

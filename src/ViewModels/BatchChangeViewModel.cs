@@ -9,9 +9,6 @@ namespace BeltaVex.ViewModels;
 /// <summary>선택일괄변경 창 뷰모델 — 선택 행들에 적용할 설정값을 입력받아 Result 로 돌려준다.</summary>
 public partial class BatchChangeViewModel : ViewModelBase
 {
-    private static readonly int[] PowerLinkTargetRanks = Enumerable.Range(1, 15).ToArray();
-    private static readonly int[] ShortTargetRanks = Enumerable.Range(1, 3).ToArray();
-
     private readonly ILogger<BatchChangeViewModel> _logger;
 
     public BatchChangeViewModel(ILogger<BatchChangeViewModel> logger)
@@ -35,15 +32,15 @@ public partial class BatchChangeViewModel : ViewModelBase
     [ObservableProperty] private long _startBid;
 
     /// <summary>목표 순위 선택지 — 선택 행이 모두 파워링크면 1~15위, 그 외가 섞이면 1~3위.</summary>
-    public IReadOnlyList<int> TargetRankOptions { get; private set; } = PowerLinkTargetRanks;
+    public IReadOnlyList<int> TargetRankOptions { get; private set; } = BidTargetRow.PowerLinkTargetRanks;
 
     /// <summary>선택된 행으로 창을 채운다. 첫 행의 현재 설정을 초기값으로 보여 준다.</summary>
     public void Initialize(IReadOnlyList<BidTargetRow> rows)
     {
         Result = null;
         SelectedCount = rows.Count;
-        // BidTargetRow.TargetRankOptions 와 같은 기준(AdProduct 문자열)으로 고른다.
-        TargetRankOptions = rows.All(r => r.AdProduct == "파워링크") ? PowerLinkTargetRanks : ShortTargetRanks;
+        // 선택 행 모두에 맞는 선택지 — 각 행의 BidTargetRow.TargetRankOptions 중 가장 짧은 것.
+        TargetRankOptions = rows.Select(r => r.TargetRankOptions).MinBy(o => o.Count) ?? BidTargetRow.PowerLinkTargetRanks;
         OnPropertyChanged(nameof(TargetRankOptions));
 
         var first = rows.FirstOrDefault();

@@ -17,9 +17,6 @@ public partial class BidLogViewModel : ViewModelBase
     /// <summary>일자 파일에서 읽는 행 상한(전 대상 합계, 최신 일자 우선).</summary>
     private const int MaxFileEntries = 200_000;
 
-    /// <summary>엔진의 실패 상태 문구(AutoBidEngine.StatusFail).</summary>
-    private const string StatusFail = "입찰실패";
-
     private readonly IAutoBidEngine _engine;
     private readonly IBidLogFileStore _logStore;
     private readonly ILogger<BidLogViewModel> _logger;
@@ -90,7 +87,7 @@ public partial class BidLogViewModel : ViewModelBase
 
     private static BidLogResult ResultOf(AutoBidLogEntry e)
     {
-        if (e.Status == StatusFail) return BidLogResult.Failed;
+        if (e.Status == AutoBidEngine.StatusFail) return BidLogResult.Failed;
         if (e.Action == "유지(최대입찰가)") return BidLogResult.MaxBidReached;
         return e.OldBid == e.NewBid ? BidLogResult.Kept : BidLogResult.Success;
     }

@@ -58,7 +58,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
     // ── UI 상태 문구(= CollectStatus.Text) ──
     // 로그/UI 페이지에서 이 문구로 테두리(하이라이트) 행을 판정하므로 표시 문자열은 유지한다.
     private const string StatusSuccess = "입찰성공";
-    private const string StatusFail = "입찰실패";
+    internal const string StatusFail = "입찰실패";
     private const string StatusBidding = "입찰중";
 
     /// <summary>파워링크 일괄 입찰(/bulk) 요청당 건수 — 서버 상한 100.</summary>
