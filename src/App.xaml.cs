@@ -403,14 +403,13 @@ public partial class App : System.Windows.Application
         try
         {
             _host!.Services.GetRequiredService<ISessionWatchService>().Stop();
+            // 저장된 자동 로그인 토큰을 먼저 지웁니다 — 아래 네트워크 단계가 실패해도 다음 시작에 자동 로그인되지 않게.
+            await _host.Services.GetRequiredService<ILoginStore>().SaveRefreshTokenAsync(null, default);
             // One 5-second token covers both presence stop and server logout, so together they
             // take at most about 5 seconds.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             await _host.Services.GetRequiredService<IClientPresenceService>().StopAsync(cts.Token);
             await _host.Services.GetRequiredService<Services.IZentelinApiService>().LogoutAsync(cts.Token).ConfigureAwait(true);
-
-            // 저장된 자동 로그인 토큰을 지웁니다.
-            await _host.Services.GetRequiredService<ILoginStore>().SaveRefreshTokenAsync(null, default);
         }
         catch (Exception ex)
         {
@@ -628,7 +627,7 @@ public partial class App : System.Windows.Application
         UpdateSplash.Close();
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         if (_host != null)
         {
@@ -644,15 +643,15 @@ public partial class App : System.Windows.Application
             // 접속현황(presence)을 최대 3초 안에 지우고 종료합니다.
             try
             {
-                // OnExit is async void, and WPF may end the process at the first real await, so
-                // presence is cleared with a blocking call limited to 3 seconds.
+                // WPF may end the process once OnExit returns, so presence is cleared with a
+                // blocking call limited to 3 seconds, and the host below is stopped the same way.
                 _host.Services.GetRequiredService<IClientPresenceService>().StopBlocking(TimeSpan.FromSeconds(3));
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "[접속현황] 종료 보고 실패(무시)");
             }
-            await _host.StopAsync().ConfigureAwait(true);
+            _host.StopAsync().GetAwaiter().GetResult();
             _host.Dispose();
         }
         // The logger is flushed after the host stops, so messages logged during shutdown are still

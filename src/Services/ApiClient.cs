@@ -61,8 +61,8 @@ public sealed class ZentelinApiService : IZentelinApiService
     /// <summary>로거</summary>
     private readonly ILogger<ZentelinApiService> _logger;
 
-    /// <summary>access 재발급 진행 중 여부(중첩 갱신 방지)</summary>
-    private bool _renewing;
+    /// <summary>access 재발급 진행 중 여부(중첩 갱신 방지) — 호출 흐름별로 두어 다른 호출은 게이트에서 기다린다</summary>
+    private readonly AsyncLocal<bool> _renewing = new();
 
     /// <summary>
     /// 생성자.
@@ -579,8 +579,9 @@ public sealed class ZentelinApiService : IZentelinApiService
     {
         // A nested call from inside a renewal (RefreshAsync itself never calls back here, but the
         // flag guards re-entry) returns false at once instead of waiting on the gate it already
-        // holds, which would deadlock.
-        if (_renewing)
+        // holds, which would deadlock. The flag follows the async flow, so a concurrent caller from
+        // another flow waits on the gate instead.
+        if (_renewing.Value)
         {
             return false;
         }
@@ -588,7 +589,7 @@ public sealed class ZentelinApiService : IZentelinApiService
         // The gate serializes renewals: with rotating refresh tokens, two parallel exchanges would
         // make the second present an already-spent refresh token and fail.
         await _tokens.RefreshGate.WaitAsync(ct).ConfigureAwait(false);
-        _renewing = true;
+        _renewing.Value = true;
         try
         {
             // 보유 토큰이 그대로인지 확인 — 다른 호출이 이미 갱신했으면 그 토큰 사용
@@ -645,8 +646,8 @@ public sealed class ZentelinApiService : IZentelinApiService
         }
         finally
         {
-            // Cleared before releasing the gate so the next waiter sees a consistent flag.
-            _renewing = false;
+            // Cleared before releasing the gate, so this flow can renew again later.
+            _renewing.Value = false;
             _tokens.RefreshGate.Release();
         }
     }

@@ -83,10 +83,11 @@ public partial class AdImportViewModel : ViewModelBase
             foreach (var product in scope)
             {
                 if (!_credentials.IsRegistered(product)) continue; // 미등록 계정 스킵
-                // The campaign and ad group services take the account from the active product, so
-                // it must be switched before each product's calls. Without the switch every
-                // product would list the same account's campaigns.
-                _credentials.SetActiveProduct(product); // 계정·광고주는 선택 상품 자격증명에 묶임
+                // The campaign and ad group services take the account from the current credential,
+                // so each product's calls run in that product's scope. Without it every product
+                // would list the same account's campaigns. The scope ends with the iteration, so
+                // the app's active product is never switched.
+                using var productScope = _credentials.UseProduct(product); // 계정·광고주는 선택 상품 자격증명에 묶임
                 var productNode = new ImportProductNode(product, ProductName(product));
 
                 var campaigns = await _campaignService.GetListAsync();
@@ -130,10 +131,6 @@ public partial class AdImportViewModel : ViewModelBase
                 if (productNode.Campaigns.Count > 0) Products.Add(productNode);
             }
 
-            // Restores the entry product only when one was fixed. With no filter the last
-            // registered product in the scope stays active after the loop, and an exception skips
-            // this line entirely.
-            if (_productFilter is { } orig) _credentials.SetActiveProduct(orig); // 원래 상품으로 복원
             UpdateSelectedCount();
             StatusMessage = Products.Count == 0 ? "가져올 캠페인/광고그룹이 없습니다." : string.Empty;
         }

@@ -592,9 +592,9 @@ public partial class AutoBidViewModel : ViewModelBase
             fileEntries = await Task.Run(() =>
             {
                 // The export reads the full selected range, today included, up to ExportMaxRows.
-                // It does not use the screen rows, which are cut at MaxLogRows.
-                try { return _logStore.LoadRange(loadFrom, loadTo, ExportMaxRows); }
-                catch { return (IReadOnlyList<AutoBidLogEntry>)Array.Empty<AutoBidLogEntry>(); }
+                // It does not use the screen rows, which are cut at MaxLogRows. A failure reaches
+                // the catch below and is shown instead of saving an incomplete file.
+                return _logStore.LoadRange(loadFrom, loadTo, ExportMaxRows);
             }).ConfigureAwait(true);
             var pending = new List<AutoBidLogEntry>(fileEntries);
             // 파일 기록은 지연될 수 있어 직전에 메모리에 들어온 행은 아직 파일에 없을 수 있다.

@@ -406,11 +406,12 @@ public partial class MainViewModel : ViewModelBase
         IsLoadingMore = true;
         try
         {
-            await Task.Delay(InitialWindow); // 화면에 스피너가 보이도록 프레임 대기
+            await Task.Delay(16); // 화면에 스피너가 보이도록 한 프레임(약 16ms) 대기
 
             // Append at most WindowStep rows. For example, with 130 total, 100 shown and a step of
-            // 50, only 30 are added.
-            int n = Math.Min(WindowStep, total - _windowSize);
+            // 50, only 30 are added. The count is read again, since a rebuild during the wait may
+            // have replaced the list and reset the window.
+            int n = Math.Min(WindowStep, _filteredSorted.Count - _windowSize);
             for (int i = _windowSize; i < _windowSize + n; i++)
                 Keywords.Add(_filteredSorted[i]);
             _windowSize += n;

@@ -286,9 +286,9 @@ public partial class MainViewModel : Base.ViewModelBase
                 var groupsByProduct = groups.GroupBy(g => ProductTypeOf(g.CampaignType));
                 foreach (var pg in groupsByProduct)
                 {
-                    // Credentials are switched per product group, so every row in this group is tagged
-                    // with the account active at load time.
-                    _credentials.SetActiveProduct(pg.Key);
+                    // Credentials are scoped per product group, so every row in this group is tagged
+                    // with that product's account; the app's active product is never switched.
+                    using var productScope = _credentials.UseProduct(pg.Key);
                     var accountId = _credentials.Get().CustomerId;
                     if (!string.IsNullOrEmpty(accountId)) importedAccountIds.Add(accountId);
                     var tasks = pg.Select(async g =>
@@ -308,9 +308,6 @@ public partial class MainViewModel : Base.ViewModelBase
                             if (string.IsNullOrWhiteSpace(g.AccountId) || g.AccountId.Trim() == accountId)
                                 g.AccountId = accountId;
                 }
-                // Restores the product that was active before the loop changed credentials.
-                if (TryCurrentProduct(out var curProduct)) _credentials.SetActiveProduct(curProduct);
-
                 foreach (var r in rows)
                 {
                     if (string.IsNullOrEmpty(r.TargetId)) continue;

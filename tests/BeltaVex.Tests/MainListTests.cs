@@ -1,6 +1,7 @@
 using BeltaVex.Models;
 using BeltaVex.Services.Accounts;
 using BeltaVex.Services.AutoBid;
+using BeltaVex.Services.NaverApi.Auth;
 using BeltaVex.Services.Storage;
 using BeltaVex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -80,11 +81,13 @@ public sealed class MainListTests(StubServerFixture fx) : IClassFixture<StubServ
     {
         await using var sp = await SignedInAsync();
         var vm = await ListAsync(sp);
+        var active = sp.GetRequiredService<MutableCredentialProvider>().Get();
 
         await ImportAsync(sp, vm);
 
         var rows = Rows(vm);
         Assert.Equal(ImportedIds, rows.Select(r => r.TargetId).Order());
+        Assert.Equal(active, sp.GetRequiredService<MutableCredentialProvider>().Get());   // 가져오기는 활성 상품을 바꾸지 않는다
         var chair = rows.Single(r => r.TargetId == "nkw-chair");
         Assert.Equal(("캠핑의자", "1001", "WEB_SITE", 600L, "운영중"), (chair.TargetName, chair.AccountId, chair.AdCampaignType, chair.CurrentBid, chair.Status));
         var ad = rows.Single(r => r.TargetId == "nad-sh-chair1");

@@ -71,7 +71,9 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
         var vm = sp.GetRequiredService<AdImportViewModel>();
         vm.SetPreselectedAdGroupIds(["grp-pl-tent"]);
 
+        var active = sp.GetRequiredService<MutableCredentialProvider>().Get();
         await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal(active, sp.GetRequiredService<MutableCredentialProvider>().Get());   // 앱의 활성 상품은 그대로
 
         // Each product lists the campaigns of its own account, of its own type only.
         var tree = vm.Products.ToDictionary(p => p.Product,
@@ -237,11 +239,11 @@ public sealed class NaverApiTests(StubServerFixture fx) : IClassFixture<StubServ
             await reports.PrewarmAsync();
         }
 
-        // 보고서는 한 번만 만들어 받았고, 기록된 우리 잡만 지웠다
+        // 보고서는 한 번만 만들어 받았고, 기록된 지난 우리 잡만 지웠다(오늘 만든 잡은 남는다)
         lock (Stub.Sync)
         {
             Assert.Equal(theirs.ReportJobId + 2, Stub.CreateReportJob("9999", "X", yesterday).ReportJobId);
-            Assert.Equal([theirs.ReportJobId], Stub.ReportJobs.Where(j => j.CustomerId == "1002").Select(j => j.ReportJobId));
+            Assert.Equal([theirs.ReportJobId, theirs.ReportJobId + 1], Stub.ReportJobs.Where(j => j.CustomerId == "1002").Select(j => j.ReportJobId));
         }
         var rows = File.ReadAllLines(Path.Combine(reportDir, $"1002_SHOPPINGKEYWORD_DETAIL_{yesterday:yyyyMMdd}.tsv"));
         Assert.Equal(3, rows.Length);

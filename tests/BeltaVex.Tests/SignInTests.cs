@@ -134,6 +134,11 @@ public sealed class SignInTests(StubServerFixture fx) : IClassFixture<StubServer
         Assert.Equal(SessionCheckResult.Valid, await api.CheckSessionAsync());
         Assert.NotEqual(rotated.RefreshToken, tokens.RefreshToken);
 
+        // Callers that meet the expired token at once all wait for the one renewal.
+        Backend.ExpireAccessTokens("refresh-user");
+        Assert.All(await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => api.CheckSessionAsync())),
+            r => Assert.Equal(SessionCheckResult.Valid, r));
+
         var last = tokens.RefreshToken!;
         await api.LogoutAsync();
         Assert.False(tokens.HasAccessToken);

@@ -66,8 +66,10 @@ public class StorageTests
     {
         var user = NewUser();
         var group = new AdImportItem { AdGroupId = "grp-1", CampaignId = "cmp-1", CampaignName = "캠페인", CampaignType = "WEB_SITE", GroupName = "그룹", BidAmt = 70 };
+        var noAccount = Row("kw-2", 5);
+        noAccount.AccountId = null!;   // 계정 없는 행은 공유 버킷으로 간다
         using (var sp = Services(user))
-            await sp.GetRequiredService<IKeywordDataStore>().SaveAsync([group], [Row("kw-1", 3), Row("kw-2", 5)]);
+            await sp.GetRequiredService<IKeywordDataStore>().SaveAsync([group], [Row("kw-1", 3), noAccount]);
 
         using (var sp = Services(user))
         {

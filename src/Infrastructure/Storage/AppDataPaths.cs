@@ -133,9 +133,10 @@ public sealed class AppDataPaths
         _userId = userId.Trim();
         var folder = SanitizeSegment(_userId);
         // A name that sanitizes to empty, "." or ".." would point at the root or its parent, so a
-        // hash-based name is used instead.
+        // hash-based name is used instead. SHA-256 keeps it the same on every run.
         if (folder.Length == 0 || folder is "." or "..")
-            folder = "user-" + Math.Abs(StringComparer.Ordinal.GetHashCode(_userId));
+            folder = "user-" + Convert.ToHexString(
+                System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(_userId)))[..16].ToLowerInvariant();
 
         // Setting the user directory is what flips HasUser and unlocks UserDir and every per-user
         // path.

@@ -381,6 +381,8 @@ public sealed class BidLogFileStore : IBidLogFileStore
             return string.Empty;
         }
 
+        // A line break becomes a space, since the reader takes one physical line per row.
+        value = value.ReplaceLineEndings(" ");
         // Quotes are doubled even when the field is not wrapped; ParseCsv leaves such doubled
         // quotes outside a quoted field as written.
         var needsQuote = value.Contains(',') || value.Contains('"') || value.Contains('\n') || value.Contains('\r');
@@ -389,8 +391,7 @@ public sealed class BidLogFileStore : IBidLogFileStore
     }
 
     /// <summary>
-    /// Parses one physical line; a value holding a newline is split by ReadLine first and fails the
-    /// field count.
+    /// Parses one physical line; Csv writes no line break inside a value.
     /// </summary>
     private static List<string> ParseCsv(string line)
     {

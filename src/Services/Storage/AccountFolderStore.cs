@@ -94,7 +94,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
 
     /// <summary>
     /// 계정 하나의 meta 를 폴더로 저장한다(설계서 §7.2). API 키가 있으면 새로 봉인하고,
-    /// 이미 잠긴 카드면 파일의 봉인을 그대로 유지한다.
+    /// 이미 잠긴 카드면 파일의 봉인을 그대로 유지한다. 파일 쓰기에 실패하면 예외를 그대로 낸다.
     /// </summary>
     public void Save(LoadedAccount account, int order)
     {
@@ -152,6 +152,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
         catch (Exception ex)
         {
             logger.LogError(ex, "[계정] {File} 저장 실패", file);
+            throw; // 호출자(SqliteSettingsStore)가 실패를 알고 보관함 이동을 건너뛰도록
         }
     }
 

@@ -121,12 +121,13 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
                 // So with 5 rows all in account A, bucket B still gets true and is wiped, while an
                 // all-empty snapshot (0 rows) passes false everywhere and only empty buckets are
                 // rewritten.
-                await SaveBucketAsync(BucketConnectionString(bucket), bucketGroups, bucketRows,
+                if (!await SaveBucketAsync(BucketConnectionString(bucket), bucketGroups, bucketRows,
                         allowEmpty || rows.Count > 0, ct)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(false))
+                    continue;
                 savedRows += bucketRows.Count;
-                // Recorded only after a write was attempted, so a skipped (missing folder) account
-                // is not marked for later visits by this path.
+                // Recorded only after a write succeeded, so a skipped (missing folder) or failed
+                // bucket is neither counted as saved nor marked for later visits by this path.
                 _sessionBuckets.Add(bucket);
             }
             _logger.LogInformation("[KeywordStore] 저장 완료: 계정 {Buckets}개 / 행 {Rows}건", targets.Count, savedRows);
@@ -137,8 +138,8 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
         }
     }
 
-    /// <summary>한 버킷(=파일 하나)을 저장한다. snapshotHasRows=false면 빈 스냅샷(하한 가드).</summary>
-    private async Task SaveBucketAsync(
+    /// <summary>한 버킷(=파일 하나)을 저장한다. snapshotHasRows=false면 빈 스냅샷(하한 가드). 쓰기에 실패하면 false.</summary>
+    private async Task<bool> SaveBucketAsync(
         string connectionString,
         IReadOnlyList<AdImportItem> groups,
         IReadOnlyList<BidTargetRow> rows,
@@ -159,7 +160,7 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
                 if (existing > 0)
                 {
                     _logger.LogWarning("[데이터] 빈 스냅샷으로 전체 대체 저장이 요청돼 무시했습니다(기존 {Count}행 보존).", existing);
-                    return;
+                    return true;
                 }
             }
             else if (rows.Count == 0)
@@ -227,10 +228,10 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
                 cmd.Parameters.AddWithValue("$status", r.Status);
                 cmd.Parameters.AddWithValue("$channelKey", r.ChannelKey);
                 cmd.Parameters.AddWithValue("$adGroupId", r.AdGroupId);
-                // AccountId and ManualKeyword are passed as-is here. A null would break the NOT
-                // NULL column and fail the whole bucket's transaction.
-                cmd.Parameters.AddWithValue("$accountId", r.AccountId);
-                cmd.Parameters.AddWithValue("$manualKeyword", r.ManualKeyword);
+                // A null AccountId or ManualKeyword is stored as empty, since both columns are NOT
+                // NULL and a missing value would fail the whole bucket's transaction.
+                cmd.Parameters.AddWithValue("$accountId", r.AccountId ?? string.Empty);
+                cmd.Parameters.AddWithValue("$manualKeyword", r.ManualKeyword ?? string.Empty);
                 cmd.Parameters.AddWithValue("$referenceKey", r.ReferenceKey ?? string.Empty);
                 cmd.Parameters.AddWithValue("$mallProductId", r.MallProductId ?? string.Empty);
                 cmd.Parameters.AddWithValue("$description", r.Description ?? string.Empty);
@@ -296,10 +297,12 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
 
             await tx.CommitAsync(ct).ConfigureAwait(false);
             _logger.LogDebug("[KeywordStore] 버킷 저장: 광고그룹 {Groups}개 / 행 {Rows}건", groups.Count, rows.Count);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "[KeywordStore] 버킷 저장 실패");
+            return false;
         }
     }
 

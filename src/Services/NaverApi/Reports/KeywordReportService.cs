@@ -97,7 +97,8 @@ public sealed class KeywordReportService : IKeywordReportService
 
         var tsv = await EnsureTsvAsync(statDt, ct).ConfigureAwait(false);
         // 생성 잡 정리는 응답 경로와 분리(fire-and-forget) — CancellationToken.None 으로 조회 취소와 무관하게 끝마칩니다.
-        _ = Task.Run(() => CleanupOwnJobsAsync(statDt, CancellationToken.None));
+        // 오늘(KST) 만든 잡은 남기고, 그 전에 만든 우리 잡을 지웁니다.
+        _ = Task.Run(() => CleanupOwnJobsAsync(DateOnly.FromDateTime(kstToday), CancellationToken.None));
 
         // Null here covers every failure path (job not created, timeout, empty report, empty
         // download), and each one is reported as an empty list rather than an error.
@@ -125,7 +126,7 @@ public sealed class KeywordReportService : IKeywordReportService
         _logger.LogInformation("[KeywordReport] 보고서 예열 시작: {StatDt}", statDt);
         await EnsureTsvAsync(statDt, ct).ConfigureAwait(false);
         // 조회 경로와 같이, 예열로 보고서를 받은 뒤 우리가 만든 지난 생성 잡을 정리합니다.
-        await CleanupOwnJobsAsync(statDt, ct).ConfigureAwait(false);
+        await CleanupOwnJobsAsync(DateOnly.FromDateTime(kstToday), ct).ConfigureAwait(false);
     }
 
     // 로컬 캐시 → (미스 시) 보고서 생성·다운로드 → 캐시 저장 순으로 TSV 본문을 확보합니다.
