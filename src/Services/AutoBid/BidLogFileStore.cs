@@ -385,7 +385,7 @@ public sealed class BidLogFileStore : IBidLogFileStore
         value = value.ReplaceLineEndings(" ");
         // Quotes are doubled even when the field is not wrapped; ParseCsv leaves such doubled
         // quotes outside a quoted field as written.
-        var needsQuote = value.Contains(',') || value.Contains('"') || value.Contains('\n') || value.Contains('\r');
+        var needsQuote = value.Contains(',') || value.Contains('"');
         var escaped = value.Replace("\"", "\"\"");
         return needsQuote ? "\"" + escaped + "\"" : escaped;
     }
