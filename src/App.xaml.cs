@@ -409,7 +409,7 @@ public partial class App : System.Windows.Application
             // take at most about 5 seconds.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             await _host.Services.GetRequiredService<IClientPresenceService>().StopAsync(cts.Token);
-            await _host.Services.GetRequiredService<Services.IZentelinApiService>().LogoutAsync(cts.Token).ConfigureAwait(true);
+            await _host.Services.GetRequiredService<IZentelinApiService>().LogoutAsync(cts.Token).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -74,7 +74,7 @@ public partial class BidTargetRow : ObservableObject
 
     [ObservableProperty] private string _status = "운영중";
     [ObservableProperty] private int _currentRank;
-    [ObservableProperty] private System.DateTime? _rankCheckedAt;   // null = 아직 체크 전(미노출과 구분)
+    [ObservableProperty] private DateTime? _rankCheckedAt;   // null = 아직 체크 전(미노출과 구분)
     [ObservableProperty] private bool _isAutoBid;
     [ObservableProperty] private bool _isSelected;
     [ObservableProperty] private bool _isBidding;
@@ -93,7 +93,7 @@ public partial class BidTargetRow : ObservableObject
     /// A null check time means "not checked yet", so the text, tooltip and sort key all depend on
     /// it and must refresh together.
     /// </summary>
-    partial void OnRankCheckedAtChanged(System.DateTime? value)
+    partial void OnRankCheckedAtChanged(DateTime? value)
     {
         OnPropertyChanged(nameof(CurrentRankText));
         OnPropertyChanged(nameof(CurrentRankTooltip));
@@ -173,7 +173,7 @@ public partial class BidTargetRow : ObservableObject
         // Contains on a contiguous range works as a range check, because the option lists have no
         // gaps.
         if (options.Count > 0 && !options.Contains(value))
-            TargetRank = System.Math.Clamp(value, options[0], options[options.Count - 1]);
+            TargetRank = Math.Clamp(value, options[0], options[options.Count - 1]);
     }
 
     /// <summary>목표 순위 선택지 — 파워링크는 1~15위, 그 외는 1~3위</summary>
