@@ -110,7 +110,7 @@ public partial class StatChartWindow : Window
         DrawSeries(canvas, pts.Select(p => (double)p.Imp).ToArray(), _viewModel.ShowImp, ImpBrush, X, padT, plotH);
         DrawSeries(canvas, pts.Select(p => (double)p.Clk).ToArray(), _viewModel.ShowClk, ClkBrush, X, padT, plotH);
         DrawSeries(canvas, pts.Select(p => (double)p.Cost).ToArray(), _viewModel.ShowCost, CostBrush, X, padT, plotH);
-        DrawSeries(canvas, pts.Select(p => (double)p.Conv).ToArray(), _viewModel.ShowConv, ConvBrush, X, padT, plotH);
+        DrawSeries(canvas, pts.Select(p => p.Conv).ToArray(), _viewModel.ShowConv, ConvBrush, X, padT, plotH);
         DrawSeries(canvas, pts.Select(p => (double)p.Rev).ToArray(), _viewModel.ShowRev, RevBrush, X, padT, plotH);
     }
 

@@ -19,7 +19,7 @@ public sealed class StringEqualsToBoolConverter : IValueConverter
     /// button never clears the bound string.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is true ? (object)parameter! : Binding.DoNothing;
+        => value is true ? parameter! : Binding.DoNothing;
 }
 
 /// <summary>bool → bool 반전. IsEnabled 등에 사용.</summary>
