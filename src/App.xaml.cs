@@ -192,10 +192,10 @@ public partial class App : System.Windows.Application
             Task<PendingUpdate?> check = updates.CheckAsync();
             // If the check is still running when the budget ends, it is left running and its
             // result is ignored; startup goes on with the current version.
-            Task budget = await Task.WhenAny(check, Task.Delay(StartupCheckBudget)).ConfigureAwait(true);
+            Task first = await Task.WhenAny(check, Task.Delay(StartupCheckBudget)).ConfigureAwait(true);
             // WhenAny returns the task that finished first; anything other than the check itself
             // means the budget ran out.
-            if (!ReferenceEquals(budget, check))
+            if (!ReferenceEquals(first, check))
             {
                 Log.Warning("[업데이트] 시작 시 확인이 {Seconds}초 안에 끝나지 않아 건너뜁니다.",
                     StartupCheckBudget.TotalSeconds);
