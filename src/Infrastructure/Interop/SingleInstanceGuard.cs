@@ -103,9 +103,9 @@ public sealed class SingleInstanceGuard : IDisposable
         try
         {
             // Returns false when no instance has created the event yet.
-            if (EventWaitHandle.TryOpenExisting(ActivateEventName, out var events))
+            if (EventWaitHandle.TryOpenExisting(ActivateEventName, out var activateEvent))
             {
-                using (events) return events.Set();
+                using (activateEvent) return activateEvent.Set();
             }
         }
         catch (Exception)
