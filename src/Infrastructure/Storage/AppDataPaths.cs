@@ -36,7 +36,7 @@ public sealed class AppDataPaths
     /// changed name strands existing data until the marker logic sees it.
     /// </summary>
     public static string DefaultRootDir { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zentelin-data");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RootFolderName);
 
     private const string AccountMetaFileName = "account.json";
     private const string AccountDbFileName = "data.db";
