@@ -97,7 +97,7 @@ public sealed class NaverApiAuthValidator : INaverApiAuthValidator
     }
 
     /// <summary>응답 본문을 안전하게 읽는다</summary>
-    private static async System.Threading.Tasks.Task<string?> SafeReadAsync(HttpResponseMessage resp, CancellationToken ct)
+    private static async Task<string?> SafeReadAsync(HttpResponseMessage resp, CancellationToken ct)
     {
         try { return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false); }
         catch { return null; }

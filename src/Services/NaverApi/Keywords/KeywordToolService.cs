@@ -24,7 +24,7 @@ public sealed class KeywordToolService : IKeywordToolService
         // A null or whitespace-only hint returns an empty list without any request being sent.
         var hint = (hintKeyword ?? string.Empty).Trim();
         if (hint.Length == 0)
-            return System.Array.Empty<RelKeywordRow>();
+            return Array.Empty<RelKeywordRow>();
 
         var query = new Dictionary<string, string>
         {
