@@ -35,7 +35,7 @@ public sealed class StatReportService : IStatReportService
             // statDt = ISO 문자열 "yyyy-MM-ddT00:00:00Z"
             StatDt = statDt.ToString("yyyy-MM-dd") + "T00:00:00Z",
         };
-        return _client.PostAsync<StatReportJob>($"{BaseUrl}", req, ct: ct);
+        return _client.PostAsync<StatReportJob>(BaseUrl, req, ct: ct);
     }
 
     public Task<StatReportJob?> GetAsync(long reportJobId, CancellationToken ct = default)
@@ -45,7 +45,7 @@ public sealed class StatReportService : IStatReportService
 
     public async Task<IReadOnlyList<StatReportJob>> GetListAsync(CancellationToken ct = default)
     {
-        var list = await _client.GetAsync<List<StatReportJob>>($"{BaseUrl}", ct: ct).ConfigureAwait(false);
+        var list = await _client.GetAsync<List<StatReportJob>>(BaseUrl, ct: ct).ConfigureAwait(false);
         return list ?? new List<StatReportJob>();
     }
 
