@@ -13,7 +13,7 @@ namespace BeltaVex.Services.NaverApi.Reports;
 /// </remarks>
 public sealed class StatReportService : IStatReportService
 {
-    private const string BaseUrl = "/stat-reports";
+    private const string BasePath = "/stat-reports";
 
     // 폴링 간격(보고서 생성 대기).
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
@@ -35,17 +35,17 @@ public sealed class StatReportService : IStatReportService
             // statDt = ISO 문자열 "yyyy-MM-ddT00:00:00Z"
             StatDt = statDt.ToString("yyyy-MM-dd") + "T00:00:00Z",
         };
-        return _client.PostAsync<StatReportJob>(BaseUrl, req, ct: ct);
+        return _client.PostAsync<StatReportJob>(BasePath, req, ct: ct);
     }
 
     public Task<StatReportJob?> GetAsync(long reportJobId, CancellationToken ct = default)
     {
-        return _client.GetAsync<StatReportJob>($"{BaseUrl}/{reportJobId}", ct: ct);
+        return _client.GetAsync<StatReportJob>($"{BasePath}/{reportJobId}", ct: ct);
     }
 
     public async Task<IReadOnlyList<StatReportJob>> GetListAsync(CancellationToken ct = default)
     {
-        var list = await _client.GetAsync<List<StatReportJob>>(BaseUrl, ct: ct).ConfigureAwait(false);
+        var list = await _client.GetAsync<List<StatReportJob>>(BasePath, ct: ct).ConfigureAwait(false);
         return list ?? new List<StatReportJob>();
     }
 
@@ -54,7 +54,7 @@ public sealed class StatReportService : IStatReportService
     {
         try
         {
-            await _client.DeleteAsync($"{BaseUrl}/{reportJobId}", ct: ct).ConfigureAwait(false);
+            await _client.DeleteAsync($"{BasePath}/{reportJobId}", ct: ct).ConfigureAwait(false);
             _logger.LogInformation("[StatReport] 잡 삭제: {JobId}", reportJobId);
         }
         catch (OperationCanceledException)
