@@ -722,8 +722,8 @@ public sealed class AutoBidEngine : IAutoBidEngine
         // A negative rank also counts as not shown. Only ranks from 1 up to the target lower it.
         // For example, with current 500, step 50 and target 7th: a rank of 10th or 0 gives 550,
         // and a rank of 5th or 7th gives 450.
-        var higherOrSameSlot = rank <= 0 || rank > t.TargetRank; // 미노출 또는 목표보다 낮은 순 → 증액
-        var target = higherOrSameSlot ? cur + add : cur - add;
+        var raiseBid = rank <= 0 || rank > t.TargetRank; // 미노출 또는 목표보다 낮은 순 → 증액
+        var steppedBid = raiseBid ? cur + add : cur - add;
         // The ceiling is never below the 70 floor. A MaxBid of 0 or less gives a cap of 70, so the
         // bid can only sit at 70.
         var cap = Math.Max(BidFloor, t.MaxBid);
@@ -731,15 +731,15 @@ public sealed class AutoBidEngine : IAutoBidEngine
         // bid. Example: current 600, MaxBid 500, step 50 on a decrease gives 550, which is clamped
         // to 500 and flagged as capped. The caller uses the flag to pick the "lowered to max"
         // message.
-        var capped = target > cap || cap < cur;
+        var capped = steppedBid > cap || cap < cur;
         // Clamp with floor 70 and cap at least 70 never throws, because the minimum can never
         // exceed the maximum. Example: current 100, step 50 on a decrease gives 50, which is
         // raised back to 70.
-        var newBid = Math.Clamp(target, BidFloor, cap);
+        var newBid = Math.Clamp(steppedBid, BidFloor, cap);
 
         string action;
         if (newBid == cur)
-            action = capped && higherOrSameSlot ? "유지(최대입찰가)" : "유지";
+            action = capped && raiseBid ? "유지(최대입찰가)" : "유지";
         else if (newBid > cur)
             action = rank <= 0 ? "증액(미노출)" : "증액";
         else
