@@ -118,7 +118,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
     private readonly ConcurrentDictionary<string, string> _settingsSignature = new();
 
     /// <summary>마지막으로 입찰가를 적용한 값(수동 시작가 입력 감지용).</summary>
-    private readonly ConcurrentDictionary<string, long> _lastComputedBid = new();
+    private readonly ConcurrentDictionary<string, long> _lastAppliedBid = new();
 
     /// <summary>마지막으로 본 시작가(설정 반영 후 값) — 사이클 간 '시작가 변경' 감지용. 첫 감지는 기본값으로 초기화해 변경으로 보지 않는다.</summary>
     private readonly ConcurrentDictionary<string, long> _lastSeenStartBid = new();
@@ -315,7 +315,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
             _seeded.Clear(); // 설정을 바꿔 다시 시작하면 시작가 1회 재적용 기회 부여
             _settingsSignature.Clear();
             _lastSeenStartBid.Clear();
-            _lastComputedBid.Clear();
+            _lastAppliedBid.Clear();
             CurrentCycle = null;
             SetRunning(false);
             _logger.LogInformation("[AutoBid] 종료");
@@ -420,7 +420,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
     /// <summary>입찰가 적용 성공 시 새 입찰가를 기록한다(시작가 변경 감지에 사용).</summary>
     private void MarkBidApplied(AutoBidLogEntry entry)
     {
-        if (!string.IsNullOrEmpty(entry.TargetId)) _lastComputedBid[entry.TargetId] = entry.NewBid;
+        if (!string.IsNullOrEmpty(entry.TargetId)) _lastAppliedBid[entry.TargetId] = entry.NewBid;
     }
 
     /// <summary>
@@ -444,7 +444,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
         // Example: the last applied bid was 800 and the user types 800; nothing is re-seeded,
         // because the bid is already there.
         bool startChanged = t.StartBid != prevSeenStart
-                            && (!_lastComputedBid.TryGetValue(t.TargetId, out var lastBid) || t.StartBid != lastBid);
+                            && (!_lastAppliedBid.TryGetValue(t.TargetId, out var lastBid) || t.StartBid != lastBid);
 
         // 대상의 최초 관측 — 그대로 기준으로 잡는다.
         if (!_settingsSignature.TryGetValue(t.TargetId, out var prev))
@@ -663,7 +663,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
                 return (entry, true, newBid); // 평가·로그 완료, 실제 입찰 적용은 호출부
             }
             entry.Status = StatusSuccess; // 입찰가 변경 불필요
-            // Recording the unchanged bid keeps _lastComputedBid current. StartBid edits that
+            // Recording the unchanged bid keeps _lastAppliedBid current. StartBid edits that
             // match the live bid are then not seen as changes.
             MarkBidApplied(entry);
 
