@@ -333,7 +333,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
         CancellationToken ct)
     {
         // 1) 평가 단계 — 순위 조회가 네트워크 바운드이므로 병렬 처리.
-        var evals = new ConcurrentBag<(AutoBidTarget T, AutoBidLogEntry Entry, bool NeedsBid, long NewBid)>();
+        var evals = new ConcurrentBag<(AutoBidTarget Target, AutoBidLogEntry Entry, bool NeedsBid, long NewBid)>();
         var parallelOptions = new ParallelOptions
         {
             MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount),
@@ -354,20 +354,20 @@ public sealed class AutoBidEngine : IAutoBidEngine
 
         // 2) 일괄 입찰 — 적용 대상(bidAmt 변경/초기 적용)을 계정별 스코프에서 100건씩 /bulk 요청(JS processPowerLinkBatch).
         //    (응답이 200이어도 실패 건이 있으므로 항목별 반영 여부로 판정한다.)
-        var toApply = evals.Where(e => e.NeedsBid && !string.IsNullOrEmpty(e.T.TargetId)).ToList();
+        var toApply = evals.Where(e => e.NeedsBid && !string.IsNullOrEmpty(e.Target.TargetId)).ToList();
 
-        foreach (var byAccount in toApply.GroupBy(e => e.T.AccountId, StringComparer.Ordinal))
+        foreach (var byAccount in toApply.GroupBy(e => e.Target.AccountId, StringComparer.Ordinal))
         {
             var accountTargets = byAccount.ToList();
             try
             {
                 // The scope is taken from the account's first target. All entries in this group
                 // share that AccountId.
-                using var _ = UseAccountScope(accountTargets[0].T);
+                using var _ = UseAccountScope(accountTargets[0].Target);
                 foreach (var chunk in accountTargets.Chunk(BulkBidChunkSize))
                 {
                     ct.ThrowIfCancellationRequested();
-                    var items = chunk.Select(e => (e.T.TargetId, e.T.AdGroupId, e.NewBid));
+                    var items = chunk.Select(e => (e.Target.TargetId, e.Target.AdGroupId, e.NewBid));
                     // Success is judged by the IDs present in the response, not by the call itself
                     // returning. Any item missing from the list is marked failed.
                     var success = (await _keywordService.UpdateBidAmtBulkAsync(items, ct).ConfigureAwait(false))
@@ -377,7 +377,7 @@ public sealed class AutoBidEngine : IAutoBidEngine
 
                     foreach (var e in chunk)
                     {
-                        if (success.Contains(e.T.TargetId))
+                        if (success.Contains(e.Target.TargetId))
                         {
                             e.Entry.Status = StatusSuccess;
                             MarkBidApplied(e.Entry);
