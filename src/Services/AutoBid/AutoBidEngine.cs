@@ -520,18 +520,17 @@ public sealed class AutoBidEngine : IAutoBidEngine
         }
 
         // ── 광고그룹 상태에 따른 입찰 여부 판정 ──
-        AdgroupState gstate;
         // A group missing from the map, because its lookup failed or it was not returned, is not
         // blocked here. Evaluation continues without a row status.
-        if (groupStates.TryGetValue(t.AdGroupId, out gstate!))
+        if (groupStates.TryGetValue(t.AdGroupId, out var groupState))
         {
-            entry.RowStatus = gstate.StatusText;
-            if (!gstate.Biddable)
+            entry.RowStatus = groupState.StatusText;
+            if (!groupState.Biddable)
             {
                 entry.Action = "스킵";
                 entry.Status = StatusFail;
-                entry.Message = "입찰 미실행: " + gstate.StatusText + "(캠페인/광고그룹 중지 상태).";
-                _logger.LogDebug("[순위체크] {Product} '{Title}' (adId={AdId}) → 입찰스킵({Reason})", t.AdProduct, t.TargetName, t.TargetId, gstate.StatusText);
+                entry.Message = "입찰 미실행: " + groupState.StatusText + "(캠페인/광고그룹 중지 상태).";
+                _logger.LogDebug("[순위체크] {Product} '{Title}' (adId={AdId}) → 입찰스킵({Reason})", t.AdProduct, t.TargetName, t.TargetId, groupState.StatusText);
                 return (entry, false, entry.NewBid);
             }
         }
