@@ -36,7 +36,7 @@ public sealed class AccountVault(AppDataPaths paths, ILogger<AccountVault> logge
     /// <summary>계정 코드 — 로그인 아이디를 직접 넘겨 계산할 때 쓴다.</summary>
     public static string DeriveCode(string loginId, string customerId)
     {
-        var digest = System.Security.Cryptography.SHA256.HashData(
+        var digest = SHA256.HashData(
             Encoding.UTF8.GetBytes((loginId?.Trim() ?? string.Empty) + ":" + (customerId?.Trim() ?? string.Empty)));
         var sb = new StringBuilder(CodeLength);
         foreach (var c in Convert.ToBase64String(digest))
