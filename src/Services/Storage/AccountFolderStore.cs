@@ -129,7 +129,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
             seal = ReadExistingSeal(file); // 한 번도 입력한 적 없는 새 카드
         }
 
-        var file2 = new AccountFile
+        var accountFile = new AccountFile
         {
             Id = account.Id,
             CustomerId = account.CustomerId.Trim(),
@@ -146,7 +146,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
         {
             // tmp → 원자적 교체 — 저장 도중 비우기로 파일이 깨지지 않게.
             var tmp = file + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(file2, JsonOptions));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(accountFile, JsonOptions));
             File.Move(tmp, file, overwrite: true);
         }
         catch (Exception ex)
