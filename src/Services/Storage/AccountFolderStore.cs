@@ -8,7 +8,7 @@ namespace BeltaVex.Services.Storage;
 
 /// <summary>
 /// 로그인한 사용자 폴더 아래의 계정 하나하나를 {@code accounts/<CUSTOMER ID>/account.json} 로
-/// 나눠 담는다(설계서 §2.2). 아이디는 목록(index.json)에 두지 않고 폴더 이름과 파일에 둔다.
+/// 나눠 담는다. 아이디는 목록(index.json)에 두지 않고 폴더 이름과 파일에 둔다.
 /// 같은 CUSTOMER ID 를 또 만들면(재인증) 폴더를 비우지 않고 이어서 쓴다 — 과거 데이터는
 /// 폴더 안에 남고(append 전용), 설정만 새로 쓴다.
 /// </summary>
@@ -93,7 +93,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
     }
 
     /// <summary>
-    /// 계정 하나의 meta 를 폴더로 저장한다(설계서 §7.2). API 키가 있으면 새로 봉인하고,
+    /// 계정 하나의 meta 를 폴더로 저장한다. API 키가 있으면 새로 봉인하고,
     /// 이미 잠긴 카드면 파일의 봉인을 그대로 유지한다. 파일 쓰기에 실패하면 예외를 그대로 낸다.
     /// </summary>
     public void Save(LoadedAccount account, int order)
@@ -110,7 +110,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
         }
         var file = paths.AccountMetaPath(account.CustomerId);
 
-        // 봉투 닫기(설계서 §5.3) — 별칭이 바뀌어도 닫히는 결과는 CUSTOMER ID 가 정한다.
+        // 봉투 닫기 — 별칭이 바뀌어도 닫히는 결과는 CUSTOMER ID 가 정한다.
         VaultSeal? seal;
         if (account.IsLocked)
         {
@@ -157,7 +157,7 @@ public sealed class AccountFolderStore(AppDataPaths paths, AccountVault vault, I
     }
 
     /// <summary>
-    /// 계정 목록에 남지 않은 폴더를 보관함으로 옮긴다(설계서 §8.2). 지우지 않는다 —
+    /// 계정 목록에 남지 않은 폴더를 보관함으로 옮긴다. 지우지 않는다 —
     /// 운영 기록은 행정 업무가 참조하는 근거가 될 수 있으니 보관한다.
     /// 같은 CUSTOMER ID 의 카드가 남아 있으면 옮기지 않는다.
     /// </summary>

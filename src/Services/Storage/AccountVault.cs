@@ -6,11 +6,11 @@ using Microsoft.Extensions.Logging;
 namespace BeltaVex.Services.Storage;
 
 /// <summary>
-/// 계정 폴더 안의 누출 위험 항목을 감싸는 봉투(설계서 §5.3).
+/// 계정 폴더 안의 누출 위험 항목을 감싸는 봉투.
 /// 열쇠는 로그인 아이디와 CUSTOMER ID 로 만든 계정 코드에서 나온다 —
-/// 컴퓨터가 바뀌어도 같은 사용자가 열 수 있다
-/// (결정 기록 §18). PBKDF2-SHA256 으로 열쇠를 늘리고 AES-256-GCM 으로 감싼다.
-/// VaultSeal 은 단일 원자 교체 대상(설계서 §16.2)인 account.json 에 담겨 저장된다.
+/// 컴퓨터가 바뀌어도 같은 사용자가 열 수 있다.
+/// PBKDF2-SHA256 으로 열쇠를 늘리고 AES-256-GCM 으로 감싼다.
+/// VaultSeal 은 단일 원자 교체 대상인 account.json 에 담겨 저장된다.
 /// </summary>
 public sealed class AccountVault(AppDataPaths paths, ILogger<AccountVault> logger)
 {
@@ -28,7 +28,7 @@ public sealed class AccountVault(AppDataPaths paths, ILogger<AccountVault> logge
     private const string VerifierPlainText = "zentelin-vault-v2";
 
     /// <summary>
-    /// 8자리 계정 코드 — [로그인 아이디 + CUSTOMER ID](설계서 §5.2.4)의 SHA-256 을 Base64 로 적고
+    /// 8자리 계정 코드 — [로그인 아이디 + CUSTOMER ID]의 SHA-256 을 Base64 로 적고
     /// 글자와 숫자만 앞에서부터 8개 고른다.
     /// </summary>
     public string DeriveCode(string customerId) => DeriveCode(paths.UserId, customerId);
@@ -48,7 +48,7 @@ public sealed class AccountVault(AppDataPaths paths, ILogger<AccountVault> logge
         return sb.ToString();
     }
 
-    /// <summary>계정의 값 묶음을 봉인한다. 키는 파일에 적지 않는다(설계서 §5.3).</summary>
+    /// <summary>계정의 값 묶음을 봉인한다. 키는 파일에 적지 않는다.</summary>
     public VaultSeal Seal(string customerId, IReadOnlyDictionary<string, string> values)
     {
         var code = DeriveCode(customerId);
