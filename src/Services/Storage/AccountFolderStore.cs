@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace BeltaVex.Services.Storage;
 
 /// <summary>
-/// 로그인한 사용자 폴더 아래의 계정 하나하나를 {@code accounts/<CUSTOMER ID>/account.json} 로
+/// 로그인한 사용자 폴더 아래의 계정 하나하나를 <c>accounts/&lt;CUSTOMER ID&gt;/account.json</c> 로
 /// 나눠 담는다. 아이디는 목록(index.json)에 두지 않고 폴더 이름과 파일에 둔다.
 /// 같은 CUSTOMER ID 를 또 만들면(재인증) 폴더를 비우지 않고 이어서 쓴다 — 과거 데이터는
 /// 폴더 안에 남고(append 전용), 설정만 새로 쓴다.
