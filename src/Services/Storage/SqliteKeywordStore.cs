@@ -327,16 +327,16 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
         _sessionBuckets.Clear();
         foreach (string bucket in buckets)
         {
-            var b = await LoadBucketAsync(BucketConnectionString(bucket), ct).ConfigureAwait(false);
+            var snapshot = await LoadBucketAsync(BucketConnectionString(bucket), ct).ConfigureAwait(false);
             // Empty or unreadable buckets are not added to the session set. A read failure yields
             // an empty snapshot, so that file is not treated as previously saved.
-            if (b.Rows.Count == 0 && b.Groups.Count == 0) continue;
+            if (snapshot.Rows.Count == 0 && snapshot.Groups.Count == 0) continue;
 
             _sessionBuckets.Add(bucket);
             // Rows are appended without de-duplication, so the same TargetId stored in two buckets
             // appears twice.
-            allRows.AddRange(b.Rows);
-            foreach (var g in b.Groups)
+            allRows.AddRange(snapshot.Rows);
+            foreach (var g in snapshot.Groups)
             {
                 // Groups without an AdGroupId are dropped on restore.
                 if (!string.IsNullOrEmpty(g.AdGroupId))
