@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using BeltaVex.Infrastructure.Storage;
@@ -660,12 +659,12 @@ public sealed class SqliteKeywordStore : IKeywordDataStore
         return columns;
     }
 
-    private static async Task ExecAsync(SqliteConnection conn, DbTransaction? tx, string sql, CancellationToken ct)
+    private static async Task ExecAsync(SqliteConnection conn, SqliteTransaction? tx, string sql, CancellationToken ct)
     {
         await using var cmd = conn.CreateCommand();
         // Lets the same helper run inside SaveBucketAsync's transaction or alone, as in
         // ClearAsync.
-        if (tx is not null) cmd.Transaction = (SqliteTransaction)tx;
+        if (tx is not null) cmd.Transaction = tx;
         cmd.CommandText = sql;
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
