@@ -9,12 +9,13 @@ using BeltaVex.Services.NaverApi.Auth;
 using BeltaVex.Services.NaverApi.Keywords;
 using BeltaVex.Services.NaverApi.Models;
 using BeltaVex.Models;
+using BeltaVex.ViewModels.Base;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 
 namespace BeltaVex.ViewModels;
 
-public partial class MainViewModel : Base.ViewModelBase
+public partial class MainViewModel : ViewModelBase
 {
     /// <summary>
     /// 필터·정렬 재구성을 오버레이(표 위로 스피너가 덮임)와 함께 수행한다.

@@ -20,7 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace BeltaVex.ViewModels;
 
-public partial class MainViewModel : BeltaVex.ViewModels.Base.ViewModelBase
+public partial class MainViewModel : ViewModelBase
 {
 
     /// <summary>가져오기·새로고침을 한 번에 하나씩만 돌리는 관문.</summary>
