@@ -434,7 +434,7 @@ public partial class MainViewModel : ViewModelBase
         _pendingAvgBidRows.Clear();
     }
 
-    private void AddMasterRange(System.Collections.Generic.IEnumerable<BidTargetRow> rows)
+    private void AddMasterRange(IEnumerable<BidTargetRow> rows)
     {
         foreach (var row in rows)
         {

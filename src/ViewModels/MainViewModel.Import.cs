@@ -36,7 +36,7 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             // 오버레이가 그려진 다음 작업을 시작
-            await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+            await Dispatcher.Yield(DispatcherPriority.Background);
 
             // 필터·정렬을 워커 스레드에서
             var snapshot = _master.ToList();
@@ -261,7 +261,7 @@ public partial class MainViewModel : ViewModelBase
                 .ToDictionary(g => g.Key, g => g.First())
             : null;
 
-        IReadOnlyDictionary<string, BeltaVex.Services.Storage.RowUserSettings> archived;
+        IReadOnlyDictionary<string, RowUserSettings> archived;
         try
         {
             // 범위 해제로 삭제된 광고의 설정이 저장소에 미리 옮겨져 있다 — 다시 가져오면 설정 복원
@@ -270,7 +270,7 @@ public partial class MainViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "[가져오기] 보관된 설정 조회 실패(기본값으로 진행)");
-            archived = new Dictionary<string, BeltaVex.Services.Storage.RowUserSettings>();
+            archived = new Dictionary<string, RowUserSettings>();
         }
 
         await ExecuteAsync(async () =>
@@ -347,8 +347,8 @@ public partial class MainViewModel : ViewModelBase
                 bool IsInImportedScope(string? accountId) => string.IsNullOrEmpty(accountId) || importedAccountIds.Contains(accountId);
                 // A row is kept when its product was not reloaded or its account was outside the
                 // reloaded accounts, so other accounts' rows survive.
-                bool InScope(BeltaVex.Models.BidTargetRow r) => !importedProducts.Contains(r.Product) || !IsInImportedScope(r.AccountId);
-                bool InGroupScope(BeltaVex.Models.AdImportItem g) => !importedProducts.Contains(ProductTypeOf(g.CampaignType)) || !IsInImportedScope(ResolveGroupAccount(g, groupOwners));
+                bool InScope(BidTargetRow r) => !importedProducts.Contains(r.Product) || !IsInImportedScope(r.AccountId);
+                bool InGroupScope(AdImportItem g) => !importedProducts.Contains(ProductTypeOf(g.CampaignType)) || !IsInImportedScope(ResolveGroupAccount(g, groupOwners));
 
                 var preserved = _master.Where(InScope).ToList();
 

@@ -69,9 +69,9 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty] private NaverAccount? _selectedAccount;
     private bool _suppressAccountSelection;
 
-    public System.Collections.ObjectModel.ObservableCollection<AccountStatusVm> AccountStatuses { get; } = new();
+    public ObservableCollection<AccountStatusVm> AccountStatuses { get; } = new();
 
-    public System.Collections.ObjectModel.ObservableCollection<NaverAccount> AvailableAccounts { get; } = new();
+    public ObservableCollection<NaverAccount> AvailableAccounts { get; } = new();
 
     public ObservableCollection<ToastMessage> Toasts { get; } = new();
 
