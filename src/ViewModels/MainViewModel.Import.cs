@@ -207,7 +207,7 @@ public partial class MainViewModel : ViewModelBase
         _autoStartBiddingTried = true;
         try
         {
-            var settings = await _settingsStore.LoadFlagAsync("AutoStartBidding", false).ConfigureAwait(true);
+            var settings = await _settingsStore.LoadFlagAsync(AppSettingKeys.AutoStartBidding, false).ConfigureAwait(true);
             if (!settings) return; // 자동 시작 꺼짐
 
             if (IsServiceExpired)
@@ -281,7 +281,7 @@ public partial class MainViewModel : ViewModelBase
             try
             {
                 // Allows at most five ad groups to load at once within each product.
-                using var gate = new SemaphoreSlim(5);
+                using var gate = new SemaphoreSlim(ImportConcurrency);
                 var rows = new List<BidTargetRow>();
                 var importedAccountIds = new HashSet<string>(StringComparer.Ordinal);
                 var groupsByProduct = groups.GroupBy(g => ProductTypeOf(g.CampaignType));
