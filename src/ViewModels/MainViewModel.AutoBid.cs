@@ -60,7 +60,7 @@ public partial class MainViewModel : ViewModelBase
             // 광고상품·입찰 기준(PC/MO)별로 묶어 호출한다(EstimateChunkSize 건 단위로 청크 분할).
             foreach (var group in targets.GroupBy(r => (r.Product, r.BidStandard)))
             {
-                var device = group.Key.Item2 == BidStandard.Mobile ? "MOBILE" : "PC";
+                var device = group.Key.BidStandard == BidStandard.Mobile ? "MOBILE" : "PC";
 
                 // 이 그룹에 등장한 키워드 → (정규화 키, 목표 순위). 여러 행이 같은 키워드를 공유할 수 있다.
                 var rowsByKeyword = new Dictionary<string, List<BidTargetRow>>(StringComparer.Ordinal);
@@ -102,7 +102,7 @@ public partial class MainViewModel : ViewModelBase
                         IReadOnlyList<BidEstimateResult> results;
                         // The product scope is disposed before the results are used, so it covers
                         // only the estimate call for this group's product.
-                        using (_credentials.UseProduct(group.Key.Item1))
+                        using (_credentials.UseProduct(group.Key.Product))
                         {
                             // ConfigureAwait(true) resumes on the captured context. The rows are
                             // then updated afterwards from that context, which is the UI thread
@@ -138,7 +138,7 @@ public partial class MainViewModel : ViewModelBase
                         }
                         _logger.LogInformation(
                             "[평균입찰가] {Product}/{Device} 요청 {Req}개 키워드 → 응답 {Res}건, 반영 {Matched}행",
-                            (object)group.Key.Item1, device, items.Count, results.Count, matched);
+                            group.Key.Product, device, items.Count, results.Count, matched);
                         // This case means a response arrived but no key matched, which usually
                         // points to a normalization mismatch. Up to three raw response keys are
                         // logged to help diagnose it.
@@ -147,7 +147,7 @@ public partial class MainViewModel : ViewModelBase
                             // 응답은 왔지만 우리 키와 하나도 매칭되지 않음 → 키 정규화 불일치 진단용.
                             _logger.LogWarning(
                                 "[평균입찰가] 응답은 왔으나 반영 0행 — 응답 키워드 예시: {Keys}",
-                                (object)string.Join(", ", results.Take(3).Select(e => e.MatchKey ?? "(null)")));
+                                string.Join(", ", results.Take(3).Select(e => e.MatchKey ?? "(null)")));
                         }
                     }
                     catch (OperationCanceledException)
@@ -161,7 +161,7 @@ public partial class MainViewModel : ViewModelBase
                         // 부가 정보 실패는 평균입찰가 표시만 건너뛰며 숫자 순위는 그대로 둔다.
                         _logger.LogWarning(ex,
                             "[평균입찰가] 조회 실패(무시): {Product}/{Device} {Count}개 키워드",
-                            (object)group.Key.Item1, device, items.Count);
+                            group.Key.Product, device, items.Count);
                     }
                     finally
                     {
