@@ -93,7 +93,7 @@ public partial class MainViewModel : ViewModelBase
                         new AveragePositionBidItem { Key = kv.Key, Position = kv.Value }).ToList();
                     // 이 청크에 속하는 모든 행(여러 행이 같은 키워드를 공유할 수 있음).
                     var chunkRows = chunk.SelectMany(kv =>
-                        rowsByKeyword.TryGetValue(kv.Key, out var rr) ? rr.AsEnumerable() : Array.Empty<BidTargetRow>()).ToList();
+                        rowsByKeyword.TryGetValue(kv.Key, out var keyRows) ? keyRows.AsEnumerable() : Array.Empty<BidTargetRow>()).ToList();
 
                     try
                     {
@@ -119,18 +119,18 @@ public partial class MainViewModel : ViewModelBase
                             // Response keys go through the same normalization as the request keys.
                             // A response entry with a null or blank MatchKey, or with no Bid, is
                             // dropped.
-                            var ek = NormalizeEstimateKey(e.MatchKey);
-                            if (ek.Length == 0 || e.Bid is not { } bid) continue;
+                            var responseKey = NormalizeEstimateKey(e.MatchKey);
+                            if (responseKey.Length == 0 || e.Bid is not { } bid) continue;
                             // If the response repeats a key, the first bid wins.
-                            byKeyword.TryAdd(ek, bid);
+                            byKeyword.TryAdd(responseKey, bid);
                         }
 
                         // 같은 키워드를 공유하는 모든 행에 반영한다.
                         var matched = 0;
                         foreach (var (key, bid) in byKeyword)
                         {
-                            if (!rowsByKeyword.TryGetValue(key, out var rws)) continue;
-                            foreach (var row in rws)
+                            if (!rowsByKeyword.TryGetValue(key, out var keyRows)) continue;
+                            foreach (var row in keyRows)
                             {
                                 row.AvgBid = bid;
                                 matched++;

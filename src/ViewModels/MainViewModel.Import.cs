@@ -207,8 +207,8 @@ public partial class MainViewModel : ViewModelBase
         _autoStartBiddingTried = true;
         try
         {
-            var settings = await _settingsStore.LoadFlagAsync(AppSettingKeys.AutoStartBidding, false).ConfigureAwait(true);
-            if (!settings) return; // 자동 시작 꺼짐
+            var autoStart = await _settingsStore.LoadFlagAsync(AppSettingKeys.AutoStartBidding, false).ConfigureAwait(true);
+            if (!autoStart) return; // 자동 시작 꺼짐
 
             if (IsServiceExpired)
             {
