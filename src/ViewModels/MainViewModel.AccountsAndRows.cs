@@ -274,7 +274,6 @@ public partial class MainViewModel : ViewModelBase
                     "[Bizmoney] 계정 {Account} 안전잔액 미달(잔액 {Balance}원 ≤ 기준 {Threshold}원, 최고입찰가 {MaxBid}원) — '비즈머니 부족' 표기",
                     byAccount.Key, bal, threshold, maxBid);
             }
-            return;
         }
         catch (Exception ex)
         {

@@ -323,8 +323,7 @@ public partial class MainViewModel : ViewModelBase
         }
 
         UpdateStatus = "업데이트 확인 중...";
-        bool available = await _updateService.IsUpdateAvailableAsync();
-        IsUpdateAvailable = available;
+        IsUpdateAvailable = await _updateService.IsUpdateAvailableAsync();
         UpdateStatus = IsUpdateAvailable ? "새 버전이 있습니다" : "최신 버전입니다";
     }
 }
