@@ -1,5 +1,3 @@
-using BeltaVex.Models;
-
 namespace BeltaVex.ViewModels;
 
 /// <summary>
