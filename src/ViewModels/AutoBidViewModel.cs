@@ -42,7 +42,7 @@ public partial class AutoBidViewModel : ViewModelBase
     /// 기간이 지정되지 않은 조회는 이 범위에서 파일을 읽는다.</summary>
     private const int MaxLookbackDays = 365;
 
-    public System.ComponentModel.ICollectionView LogsView { get; }
+    public ICollectionView LogsView { get; }
 
     [RelayCommand]
     private void SetPeriod(string? preset)
@@ -524,8 +524,8 @@ public partial class AutoBidViewModel : ViewModelBase
     private DispatcherTimer CreateCountdownTimer()
     {
         // Outside a running application the timer is bound to the current thread's dispatcher.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher
-                         ?? System.Windows.Threading.Dispatcher.CurrentDispatcher;
+        var dispatcher = Application.Current?.Dispatcher
+                         ?? Dispatcher.CurrentDispatcher;
         var timer = new DispatcherTimer(DispatcherPriority.Normal, dispatcher)
         {
             Interval = TimeSpan.FromSeconds(1)
@@ -568,7 +568,7 @@ public partial class AutoBidViewModel : ViewModelBase
 
     private static void OnUi(Action action)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         // Without an application dispatcher, or already on the UI thread, the action runs inline.
         // Otherwise it is queued asynchronously, so engine threads never block on the UI.
         if (dispatcher is null || dispatcher.CheckAccess()) action();
@@ -618,8 +618,8 @@ public partial class AutoBidViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "[로그저장] 저장 대상 수집 실패");
-            System.Windows.MessageBox.Show("로그를 불러오지 못했습니다.\n" + ex.Message, "엑셀 다운로드",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            MessageBox.Show("로그를 불러오지 못했습니다.\n" + ex.Message, "엑셀 다운로드",
+                MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         finally
@@ -631,12 +631,12 @@ public partial class AutoBidViewModel : ViewModelBase
 
         if (rows.Count == 0)
         {
-            System.Windows.MessageBox.Show("저장할 로그가 없습니다.", "엑셀 다운로드",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("저장할 로그가 없습니다.", "엑셀 다운로드",
+                MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
-        var dlg = new Microsoft.Win32.SaveFileDialog
+        var dlg = new SaveFileDialog
         {
             Title = "자동입찰 로그 저장",
             Filter = "CSV (엑셀) 파일 (*.csv)|*.csv",
@@ -667,13 +667,13 @@ public partial class AutoBidViewModel : ViewModelBase
             {
                 IsLoading = false;
             }
-            System.Windows.MessageBox.Show($"저장되었습니다. ({rows.Count:N0}건)\n{path}", "엑셀 다운로드",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show($"저장되었습니다. ({rows.Count:N0}건)\n{path}", "엑셀 다운로드",
+                MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show("저장에 실패했습니다.\n" + ex.Message, "엑셀 다운로드",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            MessageBox.Show("저장에 실패했습니다.\n" + ex.Message, "엑셀 다운로드",
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
