@@ -46,15 +46,15 @@ public partial class StatChartViewModel : ViewModelBase
 
     /// <summary>조회 시작일(네이버 제한: 최근 약 3개월).</summary>
     [ObservableProperty]
-    private System.DateTime _startDate = System.DateTime.Today.AddDays(-13);
+    private DateTime _startDate = DateTime.Today.AddDays(-13);
 
     /// <summary>조회 종료일(보통 오늘).</summary>
     [ObservableProperty]
-    private System.DateTime _endDate = System.DateTime.Today;
+    private DateTime _endDate = DateTime.Today;
 
     /// <summary>달력 선택 가능 최대(오늘).</summary>
     [ObservableProperty]
-    private System.DateTime _maxDate = System.DateTime.Today;
+    private DateTime _maxDate = DateTime.Today;
 
     /// <summary>합계 구간 ROAS(%).</summary>
     [ObservableProperty]
@@ -142,9 +142,9 @@ public partial class StatChartViewModel : ViewModelBase
 
         // The dates are reset here, so reopening the screen for another keyword always starts at
         // today and the 13 days before it, 14 days in all.
-        MaxDate = System.DateTime.Today;
-        EndDate = System.DateTime.Today;
-        StartDate = System.DateTime.Today.AddDays(-13);
+        MaxDate = DateTime.Today;
+        EndDate = DateTime.Today;
+        StartDate = DateTime.Today.AddDays(-13);
     }
 
     [RelayCommand]
@@ -159,7 +159,7 @@ public partial class StatChartViewModel : ViewModelBase
 
         await ExecuteAsync(async () =>
         {
-            var today = DateOnly.FromDateTime(System.DateTime.Today);
+            var today = DateOnly.FromDateTime(DateTime.Today);
             var until = DateOnly.FromDateTime(EndDate);
             var since = DateOnly.FromDateTime(StartDate);
 
@@ -291,10 +291,10 @@ public partial class StatChartViewModel : ViewModelBase
             return;
         }
 
-        EndDate = System.DateTime.Today;
+        EndDate = DateTime.Today;
         // d days counting today: "7" gives today minus 6 through today. Text that is not a
         // positive integer is ignored.
-        StartDate = System.DateTime.Today.AddDays(-(d - 1));
+        StartDate = DateTime.Today.AddDays(-(d - 1));
         await LoadAsync().ConfigureAwait(true);
     }
 
@@ -321,7 +321,7 @@ public partial class StatChartViewModel : ViewModelBase
         {
             Title = "통계 저장",
             Filter = "CSV (엑셀) 파일 (*.csv)|*.csv",
-            FileName = $"통계_{SanitizeFileName(TargetName)}_{System.DateTime.Now:yyyyMMdd_HHmmss}.csv"
+            FileName = $"통계_{SanitizeFileName(TargetName)}_{DateTime.Now:yyyyMMdd_HHmmss}.csv"
         };
 
         if (dialog.ShowDialog() != true)
@@ -382,7 +382,7 @@ public partial class StatChartViewModel : ViewModelBase
 
             // The UTF-8 BOM is what lets Excel read the Korean headers correctly when it opens the
             // CSV.
-            System.IO.File.WriteAllText(
+            File.WriteAllText(
                 dialog.FileName,
                 sb.ToString(),
                 new UTF8Encoding(true));
