@@ -59,13 +59,13 @@ public partial class AutoBidViewModel : ViewModelBase
                 start = today.AddDays(-29); end = today; break;
             case PeriodLastWeek:
                 // 직전 주(월~일) 전체 — '7일'(최근 7일 롤링)과 다른 프리셋
-                var thisMon = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
-                start = thisMon.AddDays(-7); end = thisMon.AddDays(-1); break;
+                var thisMonday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+                start = thisMonday.AddDays(-7); end = thisMonday.AddDays(-1); break;
             case PeriodLastMonth:
-                var thisFirst = new DateTime(today.Year, today.Month, 1);
+                var firstOfThisMonth = new DateTime(today.Year, today.Month, 1);
                 // AddDays(-1) from the first of this month yields the true last day of the
                 // previous month, whether it has 28, 29, 30 or 31 days.
-                start = thisFirst.AddMonths(-1); end = thisFirst.AddDays(-1); break;
+                start = firstOfThisMonth.AddMonths(-1); end = firstOfThisMonth.AddDays(-1); break;
             case PeriodAll:
                 // 전체 = 날짜를 비워 보관 상한(최근 1년)까지 조회한다.
                 start = null; end = null; break;
