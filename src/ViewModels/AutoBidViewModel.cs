@@ -197,11 +197,11 @@ public partial class AutoBidViewModel : ViewModelBase
             // Files cover only days before today. If the range ends before today, files are read
             // up to its end, otherwise up to yesterday. If from is after that day, as with a
             // today-only range, no file is read.
-            var yesterday = to < today ? to : today.AddDays(-1);
+            var lastFileDay = to < today ? to : today.AddDays(-1);
             IReadOnlyList<AutoBidLogEntry> fileEntries = Array.Empty<AutoBidLogEntry>();
-            if (from <= yesterday && fileBudget > 0)
+            if (from <= lastFileDay && fileBudget > 0)
             {
-                var (loadFrom, loadTo, budget) = (from, yesterday, fileBudget);
+                var (loadFrom, loadTo, budget) = (from, lastFileDay, fileBudget);
                 IsLoading = true;
                 fileEntries = await Task.Run(() =>
                 {
