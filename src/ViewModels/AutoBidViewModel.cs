@@ -209,7 +209,7 @@ public partial class AutoBidViewModel : ViewModelBase
                     // is swallowed, so the user sees an empty or partial list rather than an
                     // error.
                     try { return _logStore.LoadRange(loadFrom, loadTo, budget); }
-                    catch { return (IReadOnlyList<AutoBidLogEntry>)Array.Empty<AutoBidLogEntry>(); }
+                    catch { return Array.Empty<AutoBidLogEntry>(); }
                 }).ConfigureAwait(true);
             }
             // await 중 더 최신 조회가 시작됐으면 이 결과는 버린다(이전 결과가 새 결과를 덮어쓰지 않도록).
