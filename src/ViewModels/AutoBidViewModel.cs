@@ -552,8 +552,7 @@ public partial class AutoBidViewModel : ViewModelBase
         // Ceiling keeps a remainder of 0.4 seconds at "1초". The text switches only once the next
         // run time has passed.
         var sec = (int)Math.Ceiling(remain.TotalSeconds);
-        var text = sec <= 0 ? "곧 입찰 시작" : $"다음 입찰까지 {sec}초";
-        WaitCountdownText = text;
+        WaitCountdownText = sec <= 0 ? "곧 입찰 시작" : $"다음 입찰까지 {sec}초";
     }
 
     /// <summary>화면을 떠날 때 이벤트 구독 해제</summary>
