@@ -1,12 +1,10 @@
 using System.Collections.ObjectModel;
 
-using System.Linq;
-
 using BeltaVex.Models;
 
-using BeltaVex.Services;
-
 using BeltaVex.Services.NaverApi.Models;
+
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace BeltaVex.ViewModels;
 
@@ -17,7 +15,7 @@ public sealed record ScheduleGroupOption(string AdGroupId, AdProductType Product
 
 /// <summary>시간 하나의 선택 상태.</summary>
 
-public partial class ScheduleHourVm : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class ScheduleHourVm : ObservableObject
 {
 
     /// <summary>
@@ -27,10 +25,10 @@ public partial class ScheduleHourVm : CommunityToolkit.Mvvm.ComponentModel.Obser
 
     public int Hour { get; init; }
     public int DayIndex { get; init; }
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool _isSelected;
+    [ObservableProperty] private bool _isSelected;
 }
 
-public class ScheduleDayVm : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public class ScheduleDayVm : ObservableObject
 {
     /// <summary>
     /// Recomputed from the selected hours on every read; it is not stored.
