@@ -120,7 +120,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
 
         AutoStartWindows = BeltaVex.Infrastructure.Interop.WindowsAutoStart.IsEnabled();
-        AutoStartBidding = await _settingsStore.LoadFlagAsync("AutoStartBidding");
+        AutoStartBidding = await _settingsStore.LoadFlagAsync(AppSettingKeys.AutoStartBidding);
     }
 
     /// <summary>저장된 계정 순서를 CustomerId 기준으로 채우고, 새로 추가된 계정은 뒤에 붙인다.</summary>
@@ -411,7 +411,7 @@ public partial class SettingsViewModel : ViewModelBase
             StatusMessage = "윈도우 자동실행 설정을 변경하지 못했습니다.";
         }
 
-        await _settingsStore.SaveFlagAsync("AutoStartBidding", AutoStartBidding);
+        await _settingsStore.SaveFlagAsync(AppSettingKeys.AutoStartBidding, AutoStartBidding);
         _logger.LogInformation("환경설정 저장: 계정 {Count}건 · 대기 {Wait}분 · 계정순서 {Accounts} · 상품순서 {Order}",
             Accounts.Count, WaitMinutes, string.Join("→", _autoBidSettings.AccountOrder),
             string.Join("→", _autoBidSettings.BidOrder));
