@@ -13,7 +13,7 @@ public sealed class RelKeywordRow
     /// <summary>클릭률(숫자).</summary>
     public double PcCtr { get; init; }
     public double MobileCtr { get; init; }
-    /// <summary>연관검색어 여부.</summary>
+    /// <summary>검색한 키워드 자체인 행인지 여부(목록의 첫 행).</summary>
     public bool IsSearched { get; set; }
 
 

@@ -162,7 +162,7 @@ public partial class LoginViewModel : ViewModelBase
                         ErrorMessage = "다른 PC 에서 접속 중이어서 로그인하지 않았습니다.";
                         return;
                     }
-                    // The second attempt uses forceTakeover; its outcome is checked below like a
+                    // The second attempt passes force: true; its outcome is checked below like a
                     // normal login.
                     attempt = await _zentelinApi.LoginAsync(UserId.Trim(), Password, force: true);
                 }
